@@ -379,13 +379,11 @@ public partial class MainWindow : Window
                 fixedPointNos.Select(no => new FixedPointSetting
                 {
                     PointNo = no,
-                    PointName = displayResults[no - 1].FileName,
-                    Lat = displayResults[no - 1].Lat,
-                    Lon = displayResults[no - 1].Lon,
-                    Hgt = displayResults[no - 1].Hgt,
-                    LatSigma = "0.00000005",
-                    LonSigma = "0.00000005",
-                    HeightSigma = "0.00005"
+                    PointName = groupedResults[no - 1].FileName,
+                    Source = CoordinateSource.PosFile,
+                    PosLat = groupedResults[no - 1].Lat == "-" ? 0 : double.Parse(groupedResults[no - 1].Lat),
+                    PosLon = groupedResults[no - 1].Lon == "-" ? 0 : double.Parse(groupedResults[no - 1].Lon),
+                    PosHeight = groupedResults[no - 1].Hgt == "-" ? 0 : double.Parse(groupedResults[no - 1].Hgt)
                 }).ToList()) { Owner = this };
 
             if (fixedSettingDialog.ShowDialog() != true)

@@ -5,15 +5,9 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.Unicode;
 using System.Windows.Media;
-using BaselineSolver.Controls;
 using BaselineSolver.Models;
 using BaselineSolver.Services;
-using ScottPlot;
-using ScottPlot.Plottables;
-using ScottPlot.WPF;
 // Alias types to avoid ambiguity with WPF types
-using BsColor = BaselineSolver.Models.Color;
-using BsVector = BaselineSolver.Models.Vector;
 using WpfColor = System.Windows.Media.Color;
 
 namespace BaselineSolver;
@@ -276,6 +270,35 @@ public partial class MainWindow : System.Windows.Window
             // The offset is added in Earth-centred space and converted back, so the result is
             // exact for large offsets as well, not a flat-plane estimate.
             return EcefToLlh(x0 + dx, y0 + dy, z0 + dz);
+        }
+
+        /// <summary>
+        /// ECEF の差(dx,dy,dz)[m]を原点の緯度経度における北・東・上方向(m)に回転する
+        /// </summary>
+        public static (double dN, double dE, double dU) EcefDeltaToNeu(
+            double originLatDeg, double originLonDeg, double dx, double dy, double dz)
+        {
+            var lat = DegToRad(originLatDeg);
+            var lon = DegToRad(originLonDeg);
+            var sinLat = Math.Sin(lat);
+            var cosLat = Math.Cos(lat);
+            var sinLon = Math.Sin(lon);
+            var cosLon = Math.Cos(lon);
+
+            var dN = -sinLat * cosLon * dx - sinLat * sinLon * dy + cosLat * dz;
+            var dE = -sinLon * dx + cosLon * dy;
+            var dU = cosLat * cosLon * dx + cosLat * sinLon * dy + sinLat * dz;
+            return (dN, dE, dU);
+        }
+
+        /// <summary>
+        /// 基線ベクトル較差の性能判定（m）：水平は Δn・Δe とも 15mm 以内、高さは Δu が 50mm 以内
+        /// </summary>
+        public static (bool horizOk, bool vertOk) CheckPerformanceCriteria(double dn, double de, double du)
+        {
+            const double HorizLimit = 0.015;
+            const double VertLimit = 0.050;
+            return (Math.Abs(dn) <= HorizLimit && Math.Abs(de) <= HorizLimit, Math.Abs(du) <= VertLimit);
         }
     }
     

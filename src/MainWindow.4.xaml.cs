@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using BaselineSolver.Models;
-using BaselineSolver.Solver;
 using Microsoft.Win32;
 using BaselineSolver.Views;
 

@@ -13,7 +13,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using ScottPlot.WPF;
 
 namespace BaselineSolver
 {
@@ -395,7 +394,9 @@ File.WriteAllText(
             {
                 Title = "RAW (UBX) フォルダを選択してください"
             };
-            dlg.ShowDialog();
+            // Each RAW box has its own button, which carries the box in its Tag.
+            if (dlg.ShowDialog() == true && sender is FrameworkElement { Tag: System.Windows.Controls.TextBox box })
+                box.Text = dlg.FolderName;
         }
 
         private void BtnSelectBase_Click(object sender, RoutedEventArgs e)

@@ -74,5 +74,8 @@ public enum BaselineQuality
     Acceptable,
 
     /// <summary> Low confidence. </summary>
-    Poor
+    Poor,
+
+    /// <summary> Fixed solution with no grade given. </summary>
+    Fixed
 }

@@ -26,15 +26,15 @@ public sealed class DopResult
 public sealed class DopCalculationService
 {
     /// <summary>
-    /// usedSatellites = 測位に使用した衛星（仰角マスク除外後）。
+    /// usedSatellites = 測位に使用した衛星（仰角マスク除外後、1衛星1レコード）。
     /// </summary>
-    public DopResult Calculate(DateTime timestamp,
-        IReadOnlyList<SatelliteObservation> usedSatellites)
+    public Analysis.DopResult Calculate(DateTime timestamp,
+        IReadOnlyList<Analysis.SatStatRecord> usedSatellites)
     {
         int n = usedSatellites.Count;
         // Four unknowns need at least four satellites, so fewer are reported as invalid without
         // building any matrix.
-        if (n < 4) return DopResult.Invalid(timestamp, n);
+        if (n < 4) return Analysis.DopResult.Invalid(timestamp, n);
 
         var H = new double[n, 4];
         for (int i = 0; i < n; i++)
@@ -52,15 +52,15 @@ public sealed class DopCalculationService
 
         var N = Multiply_HtH(H, n);
         if (!TryInvert4x4(N, out var V))
-            return DopResult.Invalid(timestamp, n);
+            return Analysis.DopResult.Invalid(timestamp, n);
 
         // The variance labels are qN and qE, but only their sum feeds HDOP and GDOP, so the order
         // of the first two does not matter.
         double qN = V[0, 0], qE = V[1, 1], qU = V[2, 2], qT = V[3, 3];
 
-        return new DopResult
+        return new Analysis.DopResult
         {
-            Timestamp = timestamp,
+            Epoch = timestamp,
             Gdop = SafeSqrt(qN + qE + qU + qT),
             Pdop = SafeSqrt(qN + qE + qU),
             Hdop = SafeSqrt(qN + qE),
@@ -69,6 +69,23 @@ public sealed class DopCalculationService
             SatelliteCount = n,
             IsInvalid = false
         };
+    }
+
+    /// <summary>
+    /// エポックごとの DOP。各エポックで衛星ごとに周波数の最小のレコードを1つ取り、
+    /// 仰角マスク以上（validOnly なら有効なものだけ）で計算する。
+    /// </summary>
+    public IEnumerable<Analysis.DopResult> CalculateSeries(
+        IEnumerable<Analysis.SatStatRecord> records, double maskAngleDeg, bool validOnly)
+    {
+        foreach (var epoch in records.GroupBy(r => r.Epoch).OrderBy(g => g.Key))
+        {
+            var used = epoch.GroupBy(r => r.SatId)
+                .Select(g => g.OrderBy(r => r.Freq).First())
+                .Where(r => (!validOnly || r.Valid) && r.Elevation >= maskAngleDeg)
+                .ToList();
+            yield return Calculate(epoch.Key, used);
+        }
     }
 
     /// <summary>

@@ -436,13 +436,13 @@ public class DualUbxSessionService
             double ratio = double.TryParse(cols[14], System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out double rv) ? rv : 0.0;
 
-            // dn/de/du are left at 0 because positions are not stored per epoch here.
+            // X/Y/Z are left at 0 because positions are not stored per epoch here.
             result.Add(new Analysis.PosStatRecord(
-                timestamp: ts,
-                dn: 0, de: 0, du: 0,
-                q: q, ns: ns,
-                sdn: sdn, sde: sde, sdu: sdu,
-                age: age, ratio: ratio));
+                Epoch: ts,
+                X: 0, Y: 0, Z: 0,
+                Q: q, NumSat: ns,
+                SdN: sdn, SdE: sde, SdU: sdu,
+                Age: age, Ratio: ratio));
         }
         return result;
     }
@@ -480,18 +480,18 @@ public class DualUbxSessionService
         try
         {
             return new Analysis.PosStatRecord(
-                timestamp: GpsTimeToUtc(int.Parse(parts[1]),
+                Epoch: GpsTimeToUtc(int.Parse(parts[1]),
                                         double.Parse(parts[2], System.Globalization.CultureInfo.InvariantCulture)),
-                dn: double.Parse(parts[3], System.Globalization.CultureInfo.InvariantCulture),
-                de: double.Parse(parts[4], System.Globalization.CultureInfo.InvariantCulture),
-                du: double.Parse(parts[5], System.Globalization.CultureInfo.InvariantCulture),
-                q:  int.Parse(parts[6]),
-                ns: int.Parse(parts[7]),
-                sdn: double.Parse(parts[8],  System.Globalization.CultureInfo.InvariantCulture),
-                sde: double.Parse(parts[9],  System.Globalization.CultureInfo.InvariantCulture),
-                sdu: double.Parse(parts[10], System.Globalization.CultureInfo.InvariantCulture),
-                age: double.Parse(parts[14], System.Globalization.CultureInfo.InvariantCulture),
-                ratio: double.Parse(parts[15], System.Globalization.CultureInfo.InvariantCulture));
+                X: double.Parse(parts[3], System.Globalization.CultureInfo.InvariantCulture),
+                Y: double.Parse(parts[4], System.Globalization.CultureInfo.InvariantCulture),
+                Z: double.Parse(parts[5], System.Globalization.CultureInfo.InvariantCulture),
+                Q:  int.Parse(parts[6]),
+                NumSat: int.Parse(parts[7]),
+                SdN: double.Parse(parts[8],  System.Globalization.CultureInfo.InvariantCulture),
+                SdE: double.Parse(parts[9],  System.Globalization.CultureInfo.InvariantCulture),
+                SdU: double.Parse(parts[10], System.Globalization.CultureInfo.InvariantCulture),
+                Age: double.Parse(parts[14], System.Globalization.CultureInfo.InvariantCulture),
+                Ratio: double.Parse(parts[15], System.Globalization.CultureInfo.InvariantCulture));
         }
         catch { return null; }
     }

@@ -347,12 +347,12 @@ public class GsiFormExporter
     }
 
     private static void AppendParagraph(Body body, string text, int fontSize = 20,
-        bool bold = false, JustificationValues align = JustificationValues.Left)
+        bool bold = false, JustificationValues? align = null)
     {
         var rp = new RunProperties(new FontSize { Val = fontSize.ToString() });
         if (bold) rp.AppendChild(new Bold());
         body.InsertBefore(new Paragraph(
-            new ParagraphProperties(new Justification { Val = align },
+            new ParagraphProperties(new Justification { Val = align ?? JustificationValues.Left },
                 new SpacingBetweenLines { Before = "0", After = "0" }),
             new Run(rp, new Text(text))
         ), body.LastChild);

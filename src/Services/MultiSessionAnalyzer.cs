@@ -1,3 +1,4 @@
+using System.IO;
 using BaselineSolver.Models;
 
 namespace BaselineSolver.Services;
@@ -120,6 +121,88 @@ public class MultiSessionAnalyzer
             stats.RmsLon = CalculateRms(validObs.Select(o => o.Lon), stats.MeanLon);
             stats.RmsHeight = CalculateRms(validObs.Select(o => o.Height), stats.MeanHeight);
         }
+    }
+
+    /// <summary>95%両側 t 値（自由度 1〜30、以降は正規分布の 1.96）</summary>
+    private static readonly double[] T95 =
+    {
+        12.706, 4.303, 3.182, 2.776, 2.571, 2.447, 2.365, 2.306, 2.262, 2.228,
+        2.201, 2.179, 2.160, 2.145, 2.131, 2.120, 2.110, 2.101, 2.093, 2.086,
+        2.080, 2.074, 2.069, 2.064, 2.060, 2.056, 2.052, 2.048, 2.045, 2.042
+    };
+
+    /// <summary>
+    /// 統計平均計算。点ごとに、外れ値でなく FIX 率が閾値（%）以上の観測で平均を取り、
+    /// 標準偏差（標本）、標準誤差 σ/√n、95%信頼区間 t×SE、水平・垂直精度（RMS×1.96、mm）と品質評価を求める。
+    /// 有効な観測が1つだけの点は、その観測の標準偏差（SdN/SdE/SdU）を精度に使う。
+    /// </summary>
+    public static MultiPointAverageResult CalculateAverage(MultiSessionResult combined, double minFixRate)
+    {
+        const double MetersPerDegree = 111319.49;
+        var result = new MultiPointAverageResult { ProcessDate = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") };
+
+        foreach (var stats in combined.PointStats.Values)
+        {
+            var used = stats.Observations.Where(o => o.IsValid && !o.IsOutlier && o.FixRate >= minFixRate).ToList();
+            if (used.Count == 0) continue;
+
+            int n = used.Count;
+            var avg = new AverageResult
+            {
+                PointName = stats.PointName,
+                MeanLat = used.Average(o => o.Lat),
+                MeanLon = used.Average(o => o.Lon),
+                MeanHeight = used.Average(o => o.Height),
+                ValidSessionCount = n,
+                TotalSessionCount = stats.Observations.Count,
+                ExcludedSessionIds = stats.Observations.Except(used).Select(o => o.SessionNo).ToList()
+            };
+            avg.StdDevLat = SampleStdDev(used.Select(o => o.Lat), avg.MeanLat);
+            avg.StdDevLon = SampleStdDev(used.Select(o => o.Lon), avg.MeanLon);
+            avg.StdDevHeight = SampleStdDev(used.Select(o => o.Height), avg.MeanHeight);
+
+            double sqrtN = Math.Sqrt(n);
+            avg.StdErrorLat = avg.StdDevLat / sqrtN;
+            avg.StdErrorLon = avg.StdDevLon / sqrtN;
+            avg.StdErrorHeight = avg.StdDevHeight / sqrtN;
+            double t = n < 2 ? 0 : n - 1 <= T95.Length ? T95[n - 2] : 1.96;
+            avg.ConfidenceIntervalLat = t * avg.StdErrorLat;
+            avg.ConfidenceIntervalLon = t * avg.StdErrorLon;
+            avg.ConfidenceIntervalHeight = t * avg.StdErrorHeight;
+
+            // 北・東・上のばらつき（m）
+            double sN = n > 1 ? avg.StdDevLat * MetersPerDegree : used[0].SdN;
+            double sE = n > 1 ? avg.StdDevLon * MetersPerDegree * Math.Cos(avg.MeanLat * Math.PI / 180.0) : used[0].SdE;
+            double sU = n > 1 ? avg.StdDevHeight : used[0].SdU;
+            avg.HorizontalPrecision = Math.Sqrt(sN * sN + sE * sE) * 1.96 * 1000.0;
+            avg.VerticalPrecision = sU * 1.96 * 1000.0;
+
+            (avg.QualityGrade, avg.QualityComment) =
+                avg.HorizontalPrecision <= 10 && avg.VerticalPrecision <= 20 ? (QualityGrade.Excellent, "優") :
+                avg.HorizontalPrecision <= 20 && avg.VerticalPrecision <= 40 ? (QualityGrade.Good, "良") :
+                avg.HorizontalPrecision <= 50 && avg.VerticalPrecision <= 100 ? (QualityGrade.Fair, "可") :
+                (QualityGrade.Poor, "不可");
+            result.Points.Add(avg);
+        }
+
+        result.TotalPoints = result.Points.Count;
+        result.ExcellentCount = result.Points.Count(p => p.QualityGrade == QualityGrade.Excellent);
+        result.GoodCount = result.Points.Count(p => p.QualityGrade == QualityGrade.Good);
+        result.FairCount = result.Points.Count(p => p.QualityGrade == QualityGrade.Fair);
+        result.PoorCount = result.Points.Count(p => p.QualityGrade == QualityGrade.Poor);
+        if (result.Points.Count > 0)
+        {
+            result.AverageHorizontalPrecision = result.Points.Average(p => p.HorizontalPrecision);
+            result.AverageVerticalPrecision = result.Points.Average(p => p.VerticalPrecision);
+        }
+        return result;
+    }
+
+    /// <summary>標本標準偏差（n−1 で割る）。1件なら 0。</summary>
+    private static double SampleStdDev(IEnumerable<double> values, double mean)
+    {
+        var list = values.ToList();
+        return list.Count < 2 ? 0 : Math.Sqrt(list.Sum(v => (v - mean) * (v - mean)) / (list.Count - 1));
     }
 
     /// <summary>

@@ -92,18 +92,36 @@ namespace BaselineSolver.Services
         {
             try
             {
-                // The nodes and baselines from the request are passed on as they are. No
-                // adjustment is computed in this method.
-                var adjustedNodes = e.Nodes;
-                var updatedBaselines = e.Baselines;
+                // The enabled baselines of the request are adjusted by least squares: the fixed
+                // nodes (or, for a provisional run, only the chosen node) hold their coordinates.
+                var graph = BuildGraph(e.Nodes, e.Baselines,
+                    n => e.IsProvisional ? n.Name == e.ProvisionalFixedNodeName : n.IsFixed);
+                var fixedIds = graph.Points.Where(p => p.IsFixed).Select(p => p.Id).ToList();
+                var report = AdjustmentPreparationService.PrepareForAdjustment(graph, fixedIds, SelectionStrategy.AllBaselines);
+                var result = report.IsReadyForAdjustment
+                    ? NetworkAdjustmentService.Execute(report)
+                    : new NetworkAdjustmentResult { ErrorMessage = string.Join("\n", report.Warnings) };
+
+                if (result.IsSuccess)
+                {
+                    ApplyResiduals(result.Residuals.Select(r => new BaselineResidualData
+                    {
+                        FromPointName = r.FromName,
+                        ToPointName = r.ToName,
+                        ResidualNormMm = r.ResidualNorm * 1000.0
+                    }));
+                }
 
                 AdjustmentCompleted?.Invoke(this, new AdjustmentCompletedEventArgs
                 {
-                    Nodes = adjustedNodes,
-                    Baselines = updatedBaselines,
-                    Success = true,
+                    Nodes = e.Nodes,
+                    Baselines = e.Baselines,
+                    Success = result.IsSuccess,
+                    ErrorMessage = result.ErrorMessage ?? "",
                     IsProvisional = e.IsProvisional,
-                    ProvisionalFixedNodeName = e.ProvisionalFixedNodeName
+                    ProvisionalFixedNodeName = e.ProvisionalFixedNodeName,
+                    Graph = report.AdjustedGraph ?? graph,
+                    Result = result
                 });
             }
             catch (Exception ex)
@@ -116,6 +134,42 @@ namespace BaselineSolver.Services
                     ErrorMessage = ex.Message
                 });
             }
+        }
+
+        /// <summary>
+        /// エディタの測点・基線を網平均用の NetworkGraph にする（測点 ID は並び順 1..n）。
+        /// </summary>
+        public static NetworkGraph BuildGraph(
+            IEnumerable<NetworkNode> nodes, IEnumerable<NetworkBaseline> baselines, Func<NetworkNode, bool> isFixed)
+        {
+            var graph = new NetworkGraph();
+            var ids = new Dictionary<NetworkNode, int>();
+            foreach (var n in nodes)
+            {
+                ids[n] = ids.Count + 1;
+                graph.Points.Add(new SurveyPoint
+                {
+                    Id = ids[n], Name = n.Name,
+                    Lat = n.Latitude, Lon = n.Longitude, Height = n.EllipsoidalHeight,
+                    X = n.X, Y = n.Y, Z = n.Z,
+                    IsFixed = isFixed(n)
+                });
+            }
+            foreach (var b in baselines.Where(b => b.FromNode != null && b.ToNode != null))
+            {
+                var c = b.CovarianceMatrix;
+                graph.Baselines.Add(new Baseline
+                {
+                    Id = graph.Baselines.Count + 1,
+                    FromPointId = ids[b.FromNode!], ToPointId = ids[b.ToNode!],
+                    DX = b.DX, DY = b.DY, DZ = b.DZ, Length = b.Length,
+                    Sxx = c[0, 0], Syy = c[1, 1], Szz = c[2, 2], Sxy = c[0, 1], Sxz = c[0, 2], Syz = c[1, 2]
+                });
+            }
+            graph.TotalPoints = graph.Points.Count;
+            graph.FixedPoints = graph.Points.Count(p => p.IsFixed);
+            graph.TotalBaselines = graph.Baselines.Count;
+            return graph;
         }
 
         /// <summary>
@@ -194,5 +248,8 @@ namespace BaselineSolver.Services
         /// This is null unless the request was provisional.
         /// </summary>
         public string? ProvisionalFixedNodeName { get; set; }
+        /// <summary>網平均に使った網図と結果（失敗時は null のことがある）</summary>
+        public NetworkGraph? Graph { get; set; }
+        public NetworkAdjustmentResult? Result { get; set; }
     }
 }

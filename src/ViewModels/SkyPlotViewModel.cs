@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using BaselineSolver.Analysis;
 using BaselineSolver.Models;
+using DopCalculationService = BaselineSolver.Services.DopCalculationService;
 
 namespace BaselineSolver.ViewModels;
 

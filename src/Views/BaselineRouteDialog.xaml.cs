@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using BaselineSolver.Utils;
 
 namespace BaselineSolver.Views;
 
@@ -140,7 +139,7 @@ public partial class BaselineRouteDialog : Window
             // The loop flag is inferred from the last pair ending where the first began. A route
             // of only two points saved with the loop on gives A→B, B→A and is restored as closed
             // as well.
-            if (last.to == first.from)
+            if (last.To == first.From)
             {
                 ChkClosedLoop.IsChecked = true;
             }

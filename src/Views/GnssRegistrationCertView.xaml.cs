@@ -176,6 +176,86 @@ namespace BaselineSolver.Views
         }
 
         // ================================================================
+        // Word出力本体
+        // ================================================================
+        private void ExportWord(string filePath, List<BaselineResult> results, bool is1Grade)
+        {
+            using var doc = WordprocessingDocument.Create(filePath, WordprocessingDocumentType.Document);
+            var mainPart = doc.AddMainDocumentPart();
+            // A4 横
+            var sectPr = new SectionProperties(
+                new PageSize { Width = 16838U, Height = 11906U, Orient = PageOrientationValues.Landscape },
+                new PageMargin { Top = 851, Bottom = 851, Left = 1134U, Right = 1134U });
+            var body = new Body(sectPr);
+            mainPart.Document = new Document(body);
+
+            void Paragraph(string text, string size, bool bold = false)
+            {
+                var rPr = new RunProperties(new FontSize { Val = size });
+                if (bold) rPr.AppendChild(new Bold());
+                body.InsertBefore(new Paragraph(new Run(rPr, new Text(text) { Space = SpaceProcessingModeValues.Preserve })), sectPr);
+            }
+
+            Paragraph("別紙６　GNSS測量機 性能確認結果（" +
+                (is1Grade ? "1級 2周波スタティック法・10km" : "2級 1周波スタティック法・1km") + "）", "28", true);
+
+            var header = MakeTable(new uint[] { 1800, 3600, 1800, 3600 });
+            header.Append(MakeTR(new[] { MakeTH("受信機名", 1800u), MakeTC(TbReceiverName.Text, 3600u),
+                                         MakeTH("アンテナ名", 1800u), MakeTC(TbAntennaName.Text, 3600u) }));
+            header.Append(MakeTR(new[] { MakeTH("衛星システム", 1800u), MakeTC(TbSatSystem.Text, 3600u),
+                                         MakeTH("作成日", 1800u), MakeTC(DateTime.Now.ToString("yyyy/MM/dd"), 3600u) }));
+            header.Append(MakeTR(new[] { MakeTH("証明者", 1800u), MakeTC(TbCertifier.Text, 3600u),
+                                         MakeTH("確認者", 1800u), MakeTC(TbChecker.Text, 3600u) }));
+            body.InsertBefore(header, sectPr);
+            body.InsertBefore(new Paragraph(), sectPr);
+
+            // 基線ベクトルの比較（較差は観測 − 基準、mm）
+            var widths = new uint[] { 1600, 1000, 1000, 1000, 1000, 1000, 1000, 900, 900, 2100, 2000 };
+            var table = MakeTable(widths);
+            table.Append(MakeTRHeader(new[] {
+                ("基線", widths[0]), ("Δx (mm)", widths[1]), ("Δy (mm)", widths[2]), ("Δz (mm)", widths[3]),
+                ("Δn (mm)", widths[4]), ("Δe (mm)", widths[5]), ("Δu (mm)", widths[6]),
+                ("水平", widths[7]), ("高さ", widths[8]), ("観測日時", widths[9]), ("観測方法", widths[10]) }));
+            foreach (var r in results)
+            {
+                table.Append(MakeTR(new[] {
+                    MakeTC(r.BaselineName, widths[0]),
+                    MakeTC($"{r.DeltaX * 1000:F1}", widths[1]), MakeTC($"{r.DeltaY * 1000:F1}", widths[2]),
+                    MakeTC($"{r.DeltaZ * 1000:F1}", widths[3]), MakeTC($"{r.DeltaN * 1000:F1}", widths[4]),
+                    MakeTC($"{r.DeltaE * 1000:F1}", widths[5]), MakeTC($"{r.DeltaU * 1000:F1}", widths[6]),
+                    MakeTC(r.HorizPass ? "良好" : "不良", widths[7], r.HorizPass ? "E8F5E9" : "FFEBEE"),
+                    MakeTC(r.VertPass ? "良好" : "不良", widths[8], r.VertPass ? "E8F5E9" : "FFEBEE"),
+                    MakeTC(r.DataTime, widths[9]), MakeTC(r.Method, widths[10]) }));
+            }
+            body.InsertBefore(table, sectPr);
+            Paragraph("判定基準: 水平 |Δn|,|Δe| ≤ 15mm、高さ |Δu| ≤ 50mm", "16");
+            body.InsertBefore(new Paragraph(), sectPr);
+
+            if (is1Grade)
+            {
+                Paragraph("電子基準点・既知点の座標（元期）", "20", true);
+                var pts = MakeTable(new uint[] { 1600, 2600, 2600, 1800, 3000 });
+                pts.Append(MakeTRHeader(new[] { ("点名", 1600u), ("緯度 (°)", 2600u), ("経度 (°)", 2600u), ("楕円体高 (m)", 1800u), ("備考", 3000u) }));
+                foreach (var (name, lat, lon, h, note) in new[]
+                {
+                    ("下館", TbShimodate_Lat, TbShimodate_Lon, TbShimodate_H, TbShimodate_Note),
+                    ("No.13", TbNo13_Lat, TbNo13_Lon, TbNo13_H, TbNo13_Note),
+                    ("守谷", TbMoriya_Lat, TbMoriya_Lon, TbMoriya_H, TbMoriya_Note),
+                    ("出島", TbDejima_Lat, TbDejima_Lon, TbDejima_H, TbDejima_Note)
+                })
+                {
+                    pts.Append(MakeTR(new[] { MakeTC(name, 1600u), MakeTC(lat.Text, 2600u), MakeTC(lon.Text, 2600u),
+                                              MakeTC(h.Text, 1800u), MakeTC(note.Text, 3000u) }));
+                }
+                body.InsertBefore(pts, sectPr);
+                body.InsertBefore(new Paragraph(), sectPr);
+                AppendClosureDiffToWord(body, sectPr);
+            }
+
+            mainPart.Document.Save();
+        }
+
+        // ================================================================
         // OpenXML ヘルパーメソッド
         // ================================================================
         private static Table MakeTable(uint[] colWidths)

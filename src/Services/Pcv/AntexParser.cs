@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace BaselineSolver.Services.Pcv;
 
 /// <summary>

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace BaselineSolver
+{
+    public partial class App : Application
+    {
+    }
+}
