@@ -257,7 +257,7 @@ public class DualUbxSessionService
     /// 代表値の計算:
     ///   X/Y/Z 方向の符号付き平均をとり、固定基準点の XYZ を差し引くことで
     ///   設計図 DX=dX12=X2-X1 の符号定義に準拠した値を得る。
-    ///   基準点が未設定の場合は生値（obs 点の絶対座標）がそのまま入る。
+    ///   基準点が未設定の場合は .pos ヘッダの基準局座標（ref pos）を差し引く。
     /// </summary>
     private static void ParsePosFile(string posPath, BaselineEntry entry)
     {
@@ -281,6 +281,13 @@ public class DualUbxSessionService
 
         foreach (var line in File.ReadLines(posPath))
         {
+            // 基準点が未設定なら、rnx2rtkp が使った基準局座標（ヘッダの "% ref pos : x y z"）を差し引く
+            if (refX == null && line.StartsWith("% ref pos"))
+            {
+                var v = line[(line.IndexOf(':') + 1)..].Split(' ', StringSplitOptions.RemoveEmptyEntries)
+                    .Select(t => double.Parse(t, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+                if (v.Length >= 3) (refX, refY, refZ) = (v[0], v[1], v[2]);
+            }
             if (line.StartsWith('%') || string.IsNullOrWhiteSpace(line)) continue;
 
             // .pos カラム（0始まり）:
@@ -327,7 +334,7 @@ public class DualUbxSessionService
         double meanZ = sumZ / fixCount;
 
         // 基準点の既知 XYZ で符号付き差をとり、設計図の DX=X2-X1/DY/DZ 定義に合わせる
-        // （基準点が未設定の場合は生値=obs 点の絶対座標がそのまま入る）
+        // （基準点が未設定の場合は .pos ヘッダの基準局座標との差になる）
         if (refX.HasValue)
         {
             // The mean ECEF position of the rover minus the known base ECEF gives the vector from
@@ -339,9 +346,8 @@ public class DualUbxSessionService
         }
         else
         {
-            // Without a known base, these hold absolute ECEF coordinates and not a vector.
-            // Downstream code that treats them as a baseline vector gets a length near the Earth
-            // radius.
+            // Neither a known base nor a "% ref pos" header line: these hold absolute ECEF
+            // coordinates and not a vector.
             entry.DX = meanX;
             entry.DY = meanY;
             entry.DZ = meanZ;
@@ -637,6 +643,7 @@ public class DualUbxSessionService
                     ToPointId = ptMap[b.ToPoint].Id,
                     DX = b.DX.Value, DY = b.DY.Value, DZ = b.DZ.Value,
                     Length = len,
+                    FixRate = (b.FixRate ?? 0) * 100.0,   // BaselineEntry は 0..1、Baseline は %
                     Sxx = sxx, Syy = sxx, Szz = sxx,
                     IsSelected = true
                 });

@@ -287,12 +287,11 @@ namespace BaselineSolver.Services
             var catalog = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
             foreach (var line in File.ReadLines(filePath))
             {
-                // Only lines of 25 characters or more are read, so both the type and dome fields
-                // are present.
-                if (line.Contains("START OF ANTENNA") && line.Length >= 25)
+                // The type (columns 1-16) and radome (17-20) come from the TYPE / SERIAL NO record.
+                if (line.Contains("TYPE / SERIAL NO") && line.Length >= 20)
                 {
-                    string antType = line.Substring(0, 20).Trim();
-                    string dome = line.Substring(20, 5).Trim();
+                    string antType = line.Substring(0, 16).Trim();
+                    string dome = line.Substring(16, 4).Trim();
                     if (string.IsNullOrEmpty(dome)) dome = "NONE";
                     if (!string.IsNullOrEmpty(antType))
                     {

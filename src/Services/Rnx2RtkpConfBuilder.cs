@@ -67,6 +67,23 @@ namespace BaselineSolver.Services
             // The height, geoid, header and NMEA interval lines are fixed and not taken from the
             // settings.
             sb.AppendLine("out-nmeaintv1    =0.0");
+            // Residuals per satellite go to <output>.stat ($SAT lines), read for the quality charts.
+            sb.AppendLine("out-outstat      =residual");
+            sb.AppendLine();
+
+            // Receiver antennas (ant1 = rover, ant2 = base) and their PCV file, when given.
+            if (!string.IsNullOrWhiteSpace(s.PcvFilePath))
+                sb.AppendLine($"file-rcvantfile  ={s.PcvFilePath}");
+            if (!string.IsNullOrWhiteSpace(s.RoverAntType))
+            {
+                sb.AppendLine($"ant1-anttype     ={s.RoverAntType} {s.RoverDome}".TrimEnd());
+                sb.AppendLine($"ant1-antdelu     ={s.RoverAntDeltaU.ToString("F4", CultureInfo.InvariantCulture)}");
+            }
+            if (!string.IsNullOrWhiteSpace(s.BaseAntType))
+            {
+                sb.AppendLine($"ant2-anttype     ={s.BaseAntType} {s.BaseDome}".TrimEnd());
+                sb.AppendLine($"ant2-antdelu     ={s.BaseAntDeltaU.ToString("F4", CultureInfo.InvariantCulture)}");
+            }
             sb.AppendLine();
             sb.AppendLine("stats-eratio1    =100");
             sb.AppendLine("stats-eratio2    =100");

@@ -140,6 +140,13 @@ namespace BaselineSolver.Views
             point.IsFromSidecar = true;
         }
 
+        // The list shows the point's current source type when it appears (items follow the enum order).
+        private void DataSource_Loaded(object sender, RoutedEventArgs e)
+        {
+            if (sender is ComboBox { DataContext: SessionPoint point } cb)
+                cb.SelectedIndex = (int)point.DataSourceType;
+        }
+
         private void DataSource_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (sender is not ComboBox cb) return;

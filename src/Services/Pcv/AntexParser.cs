@@ -49,8 +49,9 @@ public static class AntexParser
                 case "TYPE / SERIAL NO":
                     // Records inside a block dereference current with "!", so a block label
                     // appearing outside START/END OF ANTENNA throws NullReferenceException.
-                    current!.AntennaType = SafeSubstring(line, 0, 20).Trim();
-                    current.DomeCode = SafeSubstring(line, 20, 20).Trim();
+                    // Antenna type in columns 1-16, radome in 17-20 (columns 21-40 hold the serial number).
+                    current!.AntennaType = SafeSubstring(line, 0, 16).Trim();
+                    current.DomeCode = SafeSubstring(line, 16, 4).Trim();
                     // A blank radome field is stored as "NONE", the same default the JSIM adapter
                     // uses, so lookups can match the two sources.
                     if (string.IsNullOrWhiteSpace(current.DomeCode)) current.DomeCode = "NONE";

@@ -315,7 +315,7 @@ ON CONFLICT(antenna_id, freq_code) DO UPDATE SET
         // type longer than 20 characters pushes the label right.
         string typeDome = (data.AntennaType.PadRight(20) + data.DomeCode.PadRight(5)).PadRight(60);
         sb.AppendLine($"{typeDome}START OF ANTENNA");
-        sb.AppendLine($"{"".PadRight(60)}TYPE / SERIAL NO");
+        sb.AppendLine($"{data.AntennaType,-16}{data.DomeCode,4}".PadRight(60) + "TYPE / SERIAL NO");
         // Invariant culture keeps the decimal point a period whatever the machine locale; 0, 90
         // and 5 become "   0.0  90.0   5.0".
         sb.AppendLine(CultureInfo.InvariantCulture, $"{data.Zen1,6:F1}{data.Zen2,6:F1}{data.Dzen,6:F1}{"".PadRight(42)}ZEN1 / ZEN2 / DZEN");

@@ -1,0 +1,156 @@
+using BaselineSolver.Models;
+using BaselineSolver.Services;
+using Xunit;
+
+namespace BaselineSolver.Tests;
+
+/// <summary>
+/// Network graph → quality analysis → baseline selection → preparation → least-squares adjustment.
+/// </summary>
+public class NetworkAdjustmentTests
+{
+    private static readonly (double X, double Y, double Z) A = GnssTestData.Ecef(35.0, 139.0, 50.0);
+    private static readonly (double X, double Y, double Z) B = GnssTestData.Ecef(35.01, 139.0, 60.0);
+    private static readonly (double X, double Y, double Z) C = GnssTestData.Ecef(35.005, 139.01, 55.0);
+    private static readonly (double X, double Y, double Z) D = GnssTestData.Ecef(34.995, 139.006, 45.0);
+
+    /// <summary>A graph shaped like the one NetworkGraphBuilder makes: points with ECEF, vectors with covariances.</summary>
+    private static NetworkGraph Graph(bool aFixed, bool bFixed, double fixRate = 98.0, params (int From, int To)[] pairs)
+    {
+        var xyz = new[] { A, B, C, D };
+        var g = new NetworkGraph();
+        string[] names = { "A", "B", "C", "D" };
+        for (int i = 0; i < 4; i++)
+        {
+            bool isFixed = (i == 0 && aFixed) || (i == 1 && bFixed);
+            g.Points.Add(new SurveyPoint
+            {
+                Id = i + 1, Name = names[i], IsFixed = isFixed,
+                X = isFixed ? xyz[i].X : 0, Y = isFixed ? xyz[i].Y : 0, Z = isFixed ? xyz[i].Z : 0
+            });
+        }
+        foreach (var (from, to) in pairs)
+        {
+            var (f, t) = (xyz[from - 1], xyz[to - 1]);
+            g.Baselines.Add(new Baseline
+            {
+                Id = g.Baselines.Count + 1, FromPointId = from, ToPointId = to,
+                DX = t.X - f.X, DY = t.Y - f.Y, DZ = t.Z - f.Z,
+                Length = Math.Sqrt(Math.Pow(t.X - f.X, 2) + Math.Pow(t.Y - f.Y, 2) + Math.Pow(t.Z - f.Z, 2)),
+                FixRate = fixRate, Sxx = 1e-5, Syy = 1e-5, Szz = 2e-5, Sxy = 2e-6, IsSelected = true
+            });
+        }
+        g.TotalPoints = 4;
+        g.TotalBaselines = g.Baselines.Count;
+        return g;
+    }
+
+    private static readonly (int, int)[] Full = { (1, 3), (2, 3), (1, 4), (3, 4), (2, 4), (1, 2) };
+
+    [Fact]
+    public void AdjustmentRecoversFreePointsOfAConsistentNetwork()
+    {
+        var graph = Graph(true, true, 98.0, Full);
+        var report = AdjustmentPreparationService.PrepareForAdjustment(graph, new List<int> { 1, 2 });
+        Assert.True(report.IsReadyForAdjustment, string.Join(";", report.Warnings));
+
+        var result = NetworkAdjustmentService.Execute(report);
+
+        Assert.True(result.IsSuccess, result.ErrorMessage);
+        var c = result.Points.Single(p => p.Name == "C");
+        var d = result.Points.Single(p => p.Name == "D");
+        Assert.Equal(C.X, c.X_Adj, 3);
+        Assert.Equal(C.Z, c.Z_Adj, 3);
+        Assert.Equal(D.Y, d.Y_Adj, 3);
+        Assert.Equal(35.005, c.Lat_Adj, 7);
+        Assert.All(result.Residuals, r => Assert.True(r.ResidualNorm < 1e-3));
+        Assert.Equal(report.ExpectedRedundancy, result.DegreesOfFreedom);
+    }
+
+    [Fact]
+    public void ProvisionalAdjustmentWithOneFixedPointAndAllBaselines()
+    {
+        // The network editor's provisional run: one point held, every enabled baseline kept.
+        var graph = Graph(true, false, 0.0, Full);
+        var report = AdjustmentPreparationService.PrepareForAdjustment(graph, new List<int> { 1 }, SelectionStrategy.AllBaselines);
+        var result = NetworkAdjustmentService.Execute(report);
+
+        Assert.True(result.IsSuccess, result.ErrorMessage);
+        Assert.Equal(6, report.FinalBaselineCount);
+        Assert.Equal(B.Z, result.Points.Single(p => p.Name == "B").Z_Adj, 3);
+    }
+
+    [Fact]
+    public void PreparationFailsWithoutAFixedPointOrEnoughBaselines()
+    {
+        var noFixed = AdjustmentPreparationService.PrepareForAdjustment(Graph(false, false, 98.0, Full), new List<int>());
+        Assert.False(noFixed.IsReadyForAdjustment);
+        Assert.NotEmpty(noFixed.Warnings);
+        Assert.False(NetworkAdjustmentService.Execute(noFixed).IsSuccess);
+
+        // One fixed point, three free points, one baseline: 3 observations for 9 unknowns.
+        var thin = AdjustmentPreparationService.PrepareForAdjustment(Graph(true, false, 98.0, (1, 3)), new List<int> { 1 },
+            SelectionStrategy.AllBaselines);
+        Assert.False(thin.IsReadyForAdjustment);
+    }
+
+    [Fact]
+    public void QualityAnalysisFollowsCustomThresholds()
+    {
+        var graph = Graph(true, true, 70.0, Full);
+        var strict = BaselineQualityAnalyzer.AnalyzeAllBaselines(graph, new QualityThresholds { FixRateThreshold = 80.0 });
+        var loose = BaselineQualityAnalyzer.AnalyzeAllBaselines(graph, new QualityThresholds { FixRateThreshold = 60.0 });
+
+        Assert.All(strict, r => Assert.True(r.IsAbnormal));
+        Assert.DoesNotContain(loose, r => r.IsAbnormal);
+        Assert.Equal(6, BaselineQualityAnalyzer.GetQualitySummary(strict).AbnormalCount);
+        Assert.All(loose, r => Assert.Equal(QualityLevel.Fair, r.QualityLevel));
+    }
+
+    [Theory]
+    [InlineData(SelectionStrategy.MinimumSpanningTree, 3)]
+    [InlineData(SelectionStrategy.QualityBased, 6)]
+    [InlineData(SelectionStrategy.AllBaselines, 6)]
+    public void SelectionStrategiesChooseTheirBaselines(SelectionStrategy strategy, int expected)
+    {
+        var graph = Graph(true, true, 98.0, Full);
+        var quality = BaselineQualityAnalyzer.AnalyzeAllBaselines(graph);
+        var result = BaselineSelectionOptimizer.SelectBaselines(graph, quality, strategy);
+        Assert.Equal(expected, result.SelectedCount);
+        Assert.Equal(6 - expected, result.RejectedCount);
+    }
+
+    [Fact]
+    public void RedundancyAndHybridStrategiesAddLoopsToTheSpanningTree()
+    {
+        var graph = Graph(true, true, 98.0, Full);
+        var quality = BaselineQualityAnalyzer.AnalyzeAllBaselines(graph);
+        var redundancy = BaselineSelectionOptimizer.SelectBaselines(graph, quality, SelectionStrategy.RedundancyBased);
+        var hybrid = BaselineSelectionOptimizer.SelectBaselines(graph, quality, SelectionStrategy.Hybrid);
+        Assert.InRange(redundancy.SelectedCount, 4, 6);
+        Assert.InRange(hybrid.SelectedCount, 4, 6);
+    }
+
+    [Fact]
+    public void NetworkDataFileIsLoadedIntoAGraph()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"net_{Guid.NewGuid():N}.csv");
+        File.WriteAllText(path,
+            "[META]\nTITLE=Test net\nSOURCE=unit\n" +
+            "[POINTS]\n# id,name,lat,lon,h,fixed\n1,A,350000.0,1390000.0,50.0,1\n2,C,350018.0,1390036.0,55.0,0\n" +
+            "[BASELINES]\n1,2,-900.5,-260.25,455.75,1e-5,0,0,1e-5,0,2e-5\n");
+        var loader = new NetworkDataFileLoader();
+
+        var graph = loader.Load(path);
+
+        Assert.Equal("Test net", loader.Title);
+        Assert.Equal(2, graph.TotalPoints);
+        Assert.Equal(1, graph.FixedPoints);
+        Assert.Equal(35.005, graph.Points[1].Lat, 9);
+        Assert.Equal(139.01, graph.Points[1].Lon, 9);
+        Assert.Equal(A.X, graph.Points[0].X, 3);
+        Assert.Equal(-260.25, graph.Baselines[0].DY);
+        Assert.Equal(2e-5, graph.Baselines[0].Szz);
+        Assert.Throws<FileNotFoundException>(() => loader.Load(path + ".missing"));
+    }
+}
