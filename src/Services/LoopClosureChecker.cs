@@ -160,7 +160,7 @@ namespace BaselineSolver.Services
             }
 
             int n = loop.Count;
-            // Length is taken to be in mm, so dividing by 1000 gives km.
+            // Length is in metres (the variable name says mm), so dividing by 1000 gives km.
             double totalLengthKm = totalLengthMm / 1000.0;
 
             // 理論限界公差（ループの点数nと総延長Lを用いる）

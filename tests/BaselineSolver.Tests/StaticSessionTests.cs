@@ -172,4 +172,27 @@ public class StaticSessionTests
         Assert.StartsWith("エラー: rnx2rtkp失敗", baselines[1].Status);
         Assert.False(baselines[1].HasResult);
     }
+
+    [Fact]
+    public async Task AutoRunnerSolvesAdjacentPointsAndKeysTheirPosFiles()
+    {
+        var exe = GnssTestData.Tool("rnx2rtkp");
+        var raw = Path.Combine(Dir, "auto", "raw1");
+        var (obs, nav) = GnssTestData.Write(Path.Combine(Dir, "auto", "gen"), new[] { ("P1", 35.0, 139.0, 50.0), ("P2", 35.001, 139.002, 51.0) }, 30);
+        foreach (var p in new[] { "P1", "P2" })
+        {
+            Directory.CreateDirectory(Path.Combine(raw, "project", p));
+            File.Copy(obs[p], Path.Combine(raw, "project", p, "rover.obs"));
+            File.Copy(nav, Path.Combine(raw, "project", p, "rover.nav"));
+        }
+        var conf = Path.Combine(Dir, "auto", "auto.conf");
+        File.WriteAllText(conf, Rnx2RtkpConfBuilder.Build(new Rnx2RtkpSettings()));
+
+        var keys = await BaselineAutoRunnerService.RunInterFreepointBaselinesAsync(
+            new[] { "P1", "P2" }, new[] { raw }, conf, exe, new Dictionary<string, string> { ["OLD"] = "x.pos" });
+
+        Assert.Equal("x.pos", keys["OLD"]);
+        var pos = keys["P1→P2"];
+        Assert.Contains(File.ReadLines(pos), l => !l.StartsWith("%") && l.Split(' ', StringSplitOptions.RemoveEmptyEntries)[5] == "1");
+    }
 }
