@@ -159,6 +159,7 @@ public partial class MainWindow : System.Windows.Window
         public double SdNE { get; set; }
         public double SdEU { get; set; }
         public double SdUN { get; set; }
+        public double Ratio { get; set; }
         public double? SigmaHorizontal { get; set; }
         public double? SigmaVertical { get; set; }
     }

@@ -368,6 +368,9 @@ File.WriteAllText(
                     double.TryParse(parts[11], NumberStyles.Float, CultureInfo.InvariantCulture, out sdEU); // 相関E-U
                 if (parts.Length > 12)
                     double.TryParse(parts[12], NumberStyles.Float, CultureInfo.InvariantCulture, out sdUN); // 相関U-N
+                double ratio = 0.0;
+                if (parts.Length > 14)
+                    double.TryParse(parts[14], NumberStyles.Float, CultureInfo.InvariantCulture, out ratio); // AR ratio
 
                 list.Add(new PosRecord
                 {
@@ -382,7 +385,8 @@ File.WriteAllText(
                     SdU = sdU,
                     SdNE = sdNE,
                     SdEU = sdEU,
-                    SdUN = sdUN
+                    SdUN = sdUN,
+                    Ratio = ratio
                 });
             }
             return list;

@@ -139,7 +139,7 @@ namespace BaselineSolver.Services
         /// <summary>
         /// エディタの測点・基線を網平均用の NetworkGraph にする（測点 ID は並び順 1..n）。
         /// </summary>
-        public static NetworkGraph BuildGraph(
+        private static NetworkGraph BuildGraph(
             IEnumerable<NetworkNode> nodes, IEnumerable<NetworkBaseline> baselines, Func<NetworkNode, bool> isFixed)
         {
             var graph = new NetworkGraph();
