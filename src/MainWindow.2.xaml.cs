@@ -418,6 +418,9 @@ public partial class MainWindow : Window
                     // 間接ルート（マルチホップ）で端点を含むキーを引き継ぐ
                     var matchingKeys = safePosFilePaths.Keys
                         .Where(k => k.StartsWith(toPt + "|") || k.StartsWith(fromPt + "|"))
+                        // 両端が同じセッションで観測されたキーだけ
+                        .Where(k => safePosFilePaths.ContainsKey(toPt + k.Substring(k.IndexOf('|'))) &&
+                                    safePosFilePaths.ContainsKey(fromPt + k.Substring(k.IndexOf('|'))))
                         .ToList();
                     foreach (var sKey in matchingKeys)
                     {
@@ -445,7 +448,7 @@ public partial class MainWindow : Window
             // 網図を構築（調整準備フェーズ対応）
             TxtStatus.Text = "網図を構築中...";
             var graph = NetworkGraphBuilder.BuildFromAnalysisResults(
-                displayResults.ToList(),
+                groupedResults,
                 activePosFilePaths,   // ← カスタム構成の場合はカスタムパスを使用
                 fixedSettings);       // ← 固定点設定（座標・精度）を渡す
 

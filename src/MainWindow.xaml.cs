@@ -142,8 +142,8 @@ namespace BaselineSolver
             if (!File.Exists(pos))
                 throw new Exception("POSファイル生成失敗");
 
-            // POSファイルを登録
-            sessionResult.PosFilePaths[name] = pos;
+            // POSファイルを登録（キーは「点名|S セッション番号」、網図解析が読む形）
+            sessionResult.PosFilePaths[$"{name}|S{sessionNo}"] = pos;
 
             // 「フィルタ後品質分布」用のモデルを解析・保存
             var dataPoints = ParsePosFileToDataPoints(pos);

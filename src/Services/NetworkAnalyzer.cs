@@ -123,7 +123,7 @@ public static class NetworkAnalyzer
         }
 
         var reversed = new List<int>(rotated);
-        reversed.Reverse();
+        reversed.Reverse(1, reversed.Count - 1);
 
         // Compares element by element and keeps the direction whose second point is smaller; for
         // 2-5-3 the reverse 2-3-5 wins.

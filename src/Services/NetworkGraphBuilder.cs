@@ -220,9 +220,9 @@ public class NetworkGraphBuilder
         // The suffix keeps the leading '|'. For example, "A→B|s2" gives "|s2", so the EndsWith
         // test below matches only keys from the same session.
         string sessionSuffix = pipeIdx >= 0 ? posKey.Substring(pipeIdx) : "";
-        // from 절대 XYZ: 기지점이면 캐시 XYZ, 자유점이면 같은 세션 pos Fix 평균 우선
+        // from 절대 XYZ: 같은 세션의 자체 pos Fix 평균 우선 (기지점 포함), 없으면 캐시 XYZ
         double fromX, fromY, fromZ;
-        if (fromPoint.IsFixed)
+        if (fromPoint.IsFixed && string.IsNullOrEmpty(sessionSuffix))
         {
             if (pointAbsXyz.TryGetValue(fromPoint.Id, out var fromAbs))
             {
@@ -303,11 +303,11 @@ public class NetworkGraphBuilder
         double toX, toY, toZ;
         if (posFilePaths.TryGetValue(posKey, out var posFilePath) )
         {
-            // The same pos file is read again at line 322; each call parses the file anew.
+            // The same pos file is read again below; each call parses the file anew.
             var toPos = ReadFixMeanFromPosFile(posFilePath);
-            // A fixed to-point keeps its own cached coordinates even when the pos file has a fix
-            // mean, so the fixed coordinates are never overridden here.
-            if (toPos.HasValue && !toPoint.IsFixed)
+            // A fixed to-point observed in this pos file also takes its observed mean, so the
+            // vector is observed minus observed; the adjustment still holds it at its coordinates.
+            if (toPos.HasValue)
             {
                 var xyz = LLHToXYZ(toPos.Value.lat, toPos.Value.lon, toPos.Value.hgt);
                 toX = xyz.X; toY = xyz.Y; toZ = xyz.Z;
@@ -366,10 +366,24 @@ public class NetworkGraphBuilder
             ToPointId = toPoint.Id,
             DX = dx, DY = dy, DZ = dz,
             Length = length,
-            FixRate = 95.0,
+            FixRate = posFilePaths.TryGetValue(posKey, out var ratePath) ? ReadFixRateFromPosFile(ratePath) : 0,
             Sxx = sxx, Syy = syy, Szz = szz,
             Sxy = sxy, Sxz = sxz, Syz = syz
         };
+    }
+    /// <summary>
+    /// pos 파일의 FIX율(%) = Q=1 에포크 수 / 전체 에포크 수 × 100
+    /// </summary>
+    private static double ReadFixRateFromPosFile(string posFilePath)
+    {
+        if (!File.Exists(posFilePath)) return 0;
+        var quality = File.ReadLines(posFilePath)
+            .Where(line => !line.StartsWith("%") && !string.IsNullOrWhiteSpace(line))
+            .Select(line => line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries))
+            .Where(p => p.Length > 5)
+            .Select(p => p[5])
+            .ToList();
+        return quality.Count == 0 ? 0 : quality.Count(q => q == "1") * 100.0 / quality.Count;
     }
     /// <summary>
     /// pos 파일에서 Fix 해(Q=1)의 평균 좌표(위도/경도/높이) + 표준편차를 읽음
@@ -625,6 +639,8 @@ public class NetworkGraphBuilder
                     // The pair id includes the session suffix, so the same two points can form
                     // separate baselines in different sessions.
                     string pairId = $"{fromPt.Id}_{toPt.Id}{sessionKey}";
+                    // The reverse of a pair already taken in the same session is the same vector.
+                    if (seen.Contains($"{toPt.Id}_{fromPt.Id}{sessionKey}")) continue;
                     if (!seen.Contains(pairId)) {
                         string actualKey = posPath + sessionKey;
                         if (!fromPt.IsFixed && !toPt.IsFixed) {
@@ -670,7 +686,7 @@ public class NetworkGraphBuilder
                         // produce a baseline from each fixed point.
                         var (_, _, sessionKey) = ParsePosKey(posKey);
                         string pairId = $"{fixedPt.Id}_{freePt.Id}{sessionKey}";
-                        if (!seen.Contains(pairId))
+                        if (!seen.Contains(pairId) && !seen.Contains($"{freePt.Id}_{fixedPt.Id}{sessionKey}"))
                         {
                             seen.Add(pairId);
                             pairs.Add((fixedPt, freePt, posKey));

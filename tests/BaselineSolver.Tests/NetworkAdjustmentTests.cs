@@ -1,3 +1,4 @@
+using System.Reflection;
 using BaselineSolver.Models;
 using BaselineSolver.Services;
 using Xunit;
@@ -152,5 +153,70 @@ public class NetworkAdjustmentTests
         Assert.Equal(-260.25, graph.Baselines[0].DY);
         Assert.Equal(2e-5, graph.Baselines[0].Szz);
         Assert.Throws<FileNotFoundException>(() => loader.Load(path + ".missing"));
+    }
+
+    [Fact]
+    public void EachLoopIsCountedOnce()
+    {
+        // The complete graph on four points holds four triangles and three four-point loops.
+        Assert.Equal(7, NetworkAnalyzer.DetectAllLoops(Graph(true, false, 98.0, Full)).Count);
+    }
+
+    /// <summary>An RTKLIB llh .pos: fix rows at the point, then float rows 1 m away.</summary>
+    private static string WritePos(string dir, string name, (double Lat, double Lon, double H) at, int fix, int flt)
+    {
+        var path = Path.Combine(dir, name + ".pos");
+        var rows = Enumerable.Range(0, fix + flt).Select(i => FormattableString.Invariant(
+            $"2024/01/07 16:{40 + i:00}:00.000 {at.Lat:F9} {at.Lon:F9} {at.H + (i < fix ? 0 : 1):F4} {(i < fix ? 1 : 2)} 8 0.0030 0.0030 0.0050 0.0000 0.0000 0.0000 0.00 {(i < fix ? 999.9 : 1.2)}"));
+        File.WriteAllLines(path, new[] { "%  GPST  latitude(deg) longitude(deg)  height(m)   Q  ns" }.Concat(rows));
+        return path;
+    }
+
+    private static object? CallBuilder(string method, params object[] args) =>
+        typeof(NetworkGraphBuilder).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args);
+
+    [Fact]
+    public void CustomRouteGivesEachObservedVectorOnceWithItsFixRate()
+    {
+        // Route P1→P2→P3→P1 with P1 held at a known coordinate 5 cm north of where it was observed,
+        // keyed the way 網図解析 maps the main run's "<point>|S<session>" pos files onto the route.
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var (a, b, c) = ((35.0, 139.0, 50.0), (35.01, 139.0, 60.0), (35.005, 139.01, 55.0));
+        string p1 = WritePos(dir, "P1_S1", a, 4, 0), p2 = WritePos(dir, "P2_S1", b, 4, 0), p3 = WritePos(dir, "P3_S1", c, 3, 1);
+        string p1s2 = WritePos(dir, "P1_S2", a, 4, 0), p2s2 = WritePos(dir, "P2_S2", b, 4, 0);
+        var paths = new Dictionary<string, string>
+        {
+            ["P2→P1|S1"] = p1, ["P1→P2|S1"] = p2, ["P2→P1|S2"] = p1s2, ["P1→P2|S2"] = p2s2,
+            ["P3→P2|S1"] = p2, ["P2→P3|S1"] = p3, ["P3→P1|S1"] = p1, ["P1→P3|S1"] = p3
+        };
+        var known = GnssTestData.Ecef(35.00000045, 139.0, 50.0);
+        var points = new List<SurveyPoint>
+        {
+            new() { Id = 1, Name = "P1", IsFixed = true, Lat = 35.00000045, Lon = 139.0, X = known.X, Y = known.Y, Z = known.Z },
+            new() { Id = 2, Name = "P2", Lat = 35.01, Lon = 139.0 },
+            new() { Id = 3, Name = "P3", Lat = 35.005, Lon = 139.01 }
+        };
+        var cache = points.ToDictionary(p => p.Id, p => (p.X, p.Y, p.Z));
+
+        var pairs = (List<(SurveyPoint From, SurveyPoint To, string Key)>)CallBuilder("ExtractBaselinePairs", paths, points)!;
+        var baselines = pairs.Select((p, i) => (Baseline)CallBuilder("CreateBaseline", i + 1, p.From, p.To, p.Key, paths, cache)!).ToList();
+
+        Assert.Equal(new[] { "1-2|S1", "1-2|S2", "2-3|S1", "1-3|S1" },
+            pairs.Select(p => $"{Math.Min(p.From.Id, p.To.Id)}-{Math.Max(p.From.Id, p.To.Id)}{p.Key[p.Key.IndexOf('|')..]}"));
+        var xyz = new[] { GnssTestData.Ecef(a.Item1, a.Item2, a.Item3), GnssTestData.Ecef(b.Item1, b.Item2, b.Item3), GnssTestData.Ecef(c.Item1, c.Item2, c.Item3) };
+        foreach (var bl in baselines)
+        {
+            var (f, t) = (xyz[bl.FromPointId - 1], xyz[bl.ToPointId - 1]);
+            Assert.Equal(t.X - f.X, bl.DX, 3);
+            Assert.Equal(t.Z - f.Z, bl.DZ, 3);
+        }
+        Assert.Equal(new[] { 100.0, 100.0, 75.0, 100.0 }, baselines.Select(b => b.FixRate));
+
+        // The auto route on the same run: each free point from the fixed point's own pos in that session.
+        var auto = new Dictionary<string, string> { ["P1|S1"] = p1, ["P2|S1"] = p2, ["P3|S1"] = p3 };
+        var autoPairs = (List<(SurveyPoint From, SurveyPoint To, string Key)>)CallBuilder("ExtractBaselinePairs", auto, points)!;
+        var toP3 = (Baseline)CallBuilder("CreateBaseline", 1, autoPairs[1].From, autoPairs[1].To, autoPairs[1].Key, auto, cache)!;
+        Assert.Equal(new[] { "P2|S1", "P3|S1" }, autoPairs.Select(p => p.Key));
+        Assert.Equal(xyz[2].Y - xyz[0].Y, toP3.DY, 3);
     }
 }
