@@ -45,7 +45,7 @@ public static class QualityChartBuilder
     /// <summary>仰角（°）に対する残差（m）の散布図</summary>
     public static PlotModel BuildElevationResidualScatterModel(IReadOnlyList<SatStatRecord> records, bool useCarrierResidual)
     {
-        var model = new PlotModel { Title = "仰角 − 残差" };
+        var model = NewModel("仰角 − 残差");
         model.Axes.Add(new LinearAxis { Position = AxisPosition.Bottom, Title = "仰角 (°)", Minimum = 0, Maximum = 90 });
         model.Axes.Add(new LinearAxis { Position = AxisPosition.Left, Title = "残差 (m)" });
         var series = new ScatterSeries { MarkerType = MarkerType.Circle, MarkerSize = 2 };
@@ -60,7 +60,7 @@ public static class QualityChartBuilder
     {
         var sats = records.Select(r => r.SatId).Distinct().OrderBy(s => s).ToList();
         var row = sats.Select((s, i) => (s, i)).ToDictionary(x => x.s, x => x.i);
-        var model = new PlotModel { Title = "衛星別 FIX 状態" };
+        var model = NewModel("衛星別 FIX 状態");
         model.Axes.Add(new DateTimeAxis { Position = AxisPosition.Bottom, StringFormat = "HH:mm" });
         model.Axes.Add(new LinearAxis
         {
@@ -83,9 +83,15 @@ public static class QualityChartBuilder
 
     private static double Residual(SatStatRecord r, bool carrier) => carrier ? r.ResCarrier : r.ResPseudorange;
 
+    /// <summary>
+    /// OxyPlot.SkiaSharp は DefaultFont に無い字形を別のフォントで補わないため、日本語の字形を持つ
+    /// Windows 標準のフォントを全チャートに使う。
+    /// </summary>
+    private static PlotModel NewModel(string title) => new() { Title = title, DefaultFont = "Yu Gothic UI" };
+
     private static PlotModel TimeModel(string title, string yTitle)
     {
-        var model = new PlotModel { Title = title };
+        var model = NewModel(title);
         model.Axes.Add(new DateTimeAxis { Position = AxisPosition.Bottom, StringFormat = "HH:mm" });
         model.Axes.Add(new LinearAxis { Position = AxisPosition.Left, Title = yTitle });
         return model;

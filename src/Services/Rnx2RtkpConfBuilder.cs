@@ -72,8 +72,12 @@ namespace BaselineSolver.Services
             sb.AppendLine();
 
             // Receiver antennas (ant1 = rover, ant2 = base) and their PCV file, when given.
+            // pos1-posopt2 makes rnx2rtkp apply the receiver PCV as well as the offsets.
             if (!string.IsNullOrWhiteSpace(s.PcvFilePath))
+            {
                 sb.AppendLine($"file-rcvantfile  ={s.PcvFilePath}");
+                sb.AppendLine("pos1-posopt2     =on");
+            }
             if (!string.IsNullOrWhiteSpace(s.RoverAntType))
             {
                 sb.AppendLine($"ant1-anttype     ={s.RoverAntType} {s.RoverDome}".TrimEnd());

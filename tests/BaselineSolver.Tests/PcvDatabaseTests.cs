@@ -23,13 +23,19 @@ public class PcvDatabaseTests
         sb.Append(L("TRM55971.00     NONE                    12345", "TYPE / SERIAL NO"));
         sb.Append(L("ROBOT               Geo++ GmbH", "METH / BY / # / DATE"));
         sb.Append(L("     0.0", "DAZI"));
-        sb.Append(L("     0.0  90.0  45.0", "ZEN1 / ZEN2 / DZEN"));
-        foreach (var (f, up, pcv) in new[] { ("G01", 66.4, new[] { 0.0, -2.0, 4.0 }), ("G02", 57.6, new[] { 0.0, -1.0, 2.0 }) })
+        sb.Append(L("     0.0  90.0   5.0", "ZEN1 / ZEN2 / DZEN"));
+        // The standard grid: 19 values a row, so the row runs to column 160; each frequency is followed by its RMS block.
+        foreach (var (f, up, step) in new[] { ("G01", 66.4, -0.2), ("G02", 57.6, -0.1) })
         {
+            var row = "   NOAZI" + string.Concat(Enumerable.Range(0, 19).Select(i => (i * step).ToString("F2", ci).PadLeft(8)));
             sb.Append(L($"   {f}", "START OF FREQUENCY"));
             sb.Append(L(string.Format(ci, "{0,10:F2}{1,10:F2}{2,10:F2}", 1.1, -0.5, up), "NORTH / EAST / UP"));
-            sb.Append("   NOAZI" + string.Concat(pcv.Select(v => v.ToString("F2", ci).PadLeft(8)))).Append('\n');
+            sb.Append(row).Append('\n');
             sb.Append(L($"   {f}", "END OF FREQUENCY"));
+            sb.Append(L($"   {f}", "START OF FREQ RMS"));
+            sb.Append(L("      0.50      0.50      0.80", "NORTH / EAST / UP"));
+            sb.Append(row.Replace("-", " ")).Append('\n');
+            sb.Append(L($"   {f}", "END OF FREQ RMS"));
         }
         sb.Append(L("", "END OF ANTENNA"));
         Directory.CreateDirectory(_dir);
@@ -65,8 +71,8 @@ public class PcvDatabaseTests
 
         var trm = (await db.LookupAsync("TRM55971.00", "NONE", "igs20"))!;
         Assert.Equal((1.1, -0.5, 66.4), trm.Pco["G01"]);
-        Assert.Equal(-2.0, trm.NoAziPcv["G01"][45.0]);
-        Assert.Equal(1.0, trm.InterpolatePcv("G01", 67.5), 9);
+        Assert.Equal(-1.8, trm.NoAziPcv["G01"][45.0]);
+        Assert.Equal(-1.9, trm.InterpolatePcv("G01", 47.5), 9);
         Assert.Equal(57.6, trm.Pco["G02"].Up);
 
         var jav = (await db.LookupAsync("JAVRINGANT_DM", "SCIS", "jsim"))!;
@@ -84,7 +90,7 @@ public class PcvDatabaseTests
         Assert.Equal("TRM55971.00", back.AntennaType);
         Assert.Equal("NONE", back.DomeCode);
         Assert.Equal(66.4, back.Frequencies["G01"].UpMm);
-        Assert.Equal(4.0, back.Frequencies["G01"].NoAziPcv[90.0]);
+        Assert.Equal(-3.6, back.Frequencies["G01"].NoAziPcv[90.0]);
         Assert.Equal(new[] { "NONE" }, JsimToAtxConverter.GetAntennaCatalog(atx)["TRM55971.00"]);
         Assert.Equal(new[] { "SCIS" }, JsimToAtxConverter.GetAntennaCatalog(WriteJsim())["JAVRINGANT_DM"]);
     }

@@ -36,6 +36,7 @@ public class Rnx2RtkpConfTests
         Assert.Equal("314.66764", keys["ant2-pos3"]);
         Assert.Equal("residual", keys["out-outstat"]);
         Assert.False(keys.ContainsKey("file-rcvantfile"));
+        Assert.False(keys.ContainsKey("pos1-posopt2"));
     }
 
     [Fact]
@@ -80,6 +81,7 @@ public class Rnx2RtkpConfTests
         Assert.Equal("llh", keys["ant2-postype"]);
         Assert.Equal("35.000000000", keys["ant2-pos1"]);
         Assert.Equal("/tmp/pcv.atx", keys["file-rcvantfile"]);
+        Assert.Equal("on", keys["pos1-posopt2"]);
         Assert.Equal("TRM55971.00 NONE", keys["ant1-anttype"]);
         Assert.Equal("1.5000", keys["ant1-antdelu"]);
         Assert.Equal("AOAD/M_T NONE", keys["ant2-anttype"]);

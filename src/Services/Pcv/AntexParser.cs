@@ -95,8 +95,9 @@ public static class AntexParser
                     var north = ParseDouble(SafeSubstring(line, 0, 10));
                     var east = ParseDouble(SafeSubstring(line, 10, 10));
                     var up = ParseDouble(SafeSubstring(line, 20, 10));
-                    // Offsets are only valid between START and END OF FREQUENCY; outside that, the
-                    // null label makes the lookup throw.
+                    // Outside START/END OF FREQUENCY (in a FREQ RMS block) the line holds RMS values
+                    // and is passed over.
+                    if (currentFreqLabel is null) break;
                     var freqData = current!.Frequencies[currentFreqLabel!];
                     freqData.NorthMm = north;
                     freqData.EastMm = east;
@@ -115,7 +116,7 @@ public static class AntexParser
                     break;
 
                 default:
-                    // PCV データ行: ラベル列が空 かつ 16 文字以上。
+                    // PCV データ行: 先頭 8 列が NOAZI か方位角の数値 かつ 16 文字以上。
                     if (current is not null && currentFreqLabel is not null && LooksLikePcvDataLine(line))
                     {
                         // Lines seen outside a frequency section, including RMS sections, are
@@ -168,7 +169,10 @@ public static class AntexParser
         // Short lines cannot hold an azimuth column and a value, so they are never treated as
         // data.
         if (line.Length < 16) return false;
-        return string.IsNullOrEmpty(ExtractLabel(line));
+        var azimuthField = SafeSubstring(line, 0, 8).Trim();
+        return azimuthField.Equals("NOAZI", StringComparison.OrdinalIgnoreCase) ||
+               double.TryParse(azimuthField, System.Globalization.NumberStyles.Float,
+                               System.Globalization.CultureInfo.InvariantCulture, out _);
     }
 
     private static string ExtractLabel(string line)
