@@ -268,6 +268,7 @@ namespace BaselineSolver
                 var confText =
                     BaselineSolver.Services.Rnx2RtkpConfBuilder.Build(s);
 
+                Directory.CreateDirectory(ToolDir);
                 File.WriteAllText(
                     _currentConfPath,
                     confText,

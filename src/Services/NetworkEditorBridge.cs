@@ -92,9 +92,10 @@ namespace BaselineSolver.Services
         {
             try
             {
-                // The enabled baselines of the request are adjusted by least squares: the fixed
-                // nodes (or, for a provisional run, only the chosen node) hold their coordinates.
-                var graph = BuildGraph(e.Nodes, e.Baselines,
+                // The enabled baselines of the request, and the nodes they touch, are adjusted by
+                // least squares: the fixed nodes (or, for a provisional run, only the chosen node)
+                // hold their coordinates.
+                var graph = BuildGraph(e.Nodes.Where(n => e.Baselines.Any(b => b.FromNode == n || b.ToNode == n)), e.Baselines,
                     n => e.IsProvisional ? n.Name == e.ProvisionalFixedNodeName : n.IsFixed);
                 var fixedIds = graph.Points.Where(p => p.IsFixed).Select(p => p.Id).ToList();
                 var report = AdjustmentPreparationService.PrepareForAdjustment(graph, fixedIds, SelectionStrategy.AllBaselines);

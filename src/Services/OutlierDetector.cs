@@ -118,7 +118,8 @@ namespace BaselineSolver.Services
             // mean, can be flagged per component, so at most three per call.
             var values = observations.Select(selector).ToList();
             double mean = values.Average();
-            double stdDev = CalculateStdDev(values, mean);
+            // Grubbs' critical values are for the sample SD (÷ n−1), so the population SD is scaled to it.
+            double stdDev = CalculateStdDev(values, mean) * Math.Sqrt(values.Count / (values.Count - 1.0));
 
             // Identical values give zero spread, and dividing by it would make the statistic
             // meaningless, so nothing is flagged.
@@ -138,7 +139,7 @@ namespace BaselineSolver.Services
                 }
             }
 
-            // The deviation is divided by the population standard deviation (dividing by n). For
+            // The deviation is divided by the sample standard deviation (dividing by n−1). For
             // example, a mean of 10, a deviation of 3 and an SD of 1.2 give 2.5.
             double testStatistic = maxDeviation / stdDev;
 

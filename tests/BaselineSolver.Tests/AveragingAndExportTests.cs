@@ -69,6 +69,16 @@ public class AveragingAndExportTests
     }
 
     [Fact]
+    public void GrubbsTestKeepsAgreeingSessionsAndFlagsABlunder()
+    {
+        var agree = Combined(("P1", new[] { (35.0, 139.0, 50.000, 95.0), (35.00000001, 139.0, 50.001, 95.0), (35.0, 139.0, 50.002, 95.0) }));
+        var blunder = Combined(("P1", new[] { (35.0, 139.0, 50.000, 95.0), (35.0, 139.0, 50.001, 95.0), (35.0, 139.0, 50.002, 95.0), (35.0, 139.0, 50.05, 95.0) }));
+
+        Assert.Equal(0, OutlierDetector.DetectOutliers(agree.PointStats["P1"]).OutlierCount);
+        Assert.Equal(4, OutlierDetector.DetectOutliers(blunder.PointStats["P1"]).DetectedOutliers.Single().SessionNo);
+    }
+
+    [Fact]
     public void SingleSessionUsesItsOwnSigmasAndNoPointWithoutValidSessions()
     {
         var m = Combined(("P1", new[] { (35.0, 139.0, 50.0, 95.0) }), ("P2", new[] { (35.1, 139.1, 51.0, 10.0) }));
