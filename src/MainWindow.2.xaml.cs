@@ -439,6 +439,10 @@ public partial class MainWindow : Window
                 }
 
                 activePosFilePaths = newPosPaths;
+                // カスタム構成の網はその経路上の点だけで作る（経路外の点は基線を持たない）
+                groupedResults = groupedResults
+                    .Where(r => _lastBaselineRoute.Baselines.Any(b => b.From == r.FileName || b.To == r.FileName))
+                    .ToList();
 
                 // ステータス表示にカスタム基線構成を付加
                 TxtStatus.Text += $"\nカスタム基線構成: {activePosFilePaths.Count}本 " +
