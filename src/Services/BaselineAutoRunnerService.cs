@@ -211,7 +211,7 @@ namespace BaselineSolver.Services
         /// <summary>
         /// .pos ファイルの Fix 率（%）を算出
         /// </summary>
-        private static double CalcFixRate(string posPath)
+        internal static double CalcFixRate(string posPath)
         {
             int total = 0, fixCount = 0;
             try

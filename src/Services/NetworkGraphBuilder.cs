@@ -366,24 +366,10 @@ public class NetworkGraphBuilder
             ToPointId = toPoint.Id,
             DX = dx, DY = dy, DZ = dz,
             Length = length,
-            FixRate = posFilePaths.TryGetValue(posKey, out var ratePath) ? ReadFixRateFromPosFile(ratePath) : 0,
+            FixRate = posFilePaths.TryGetValue(posKey, out var ratePath) ? BaselineAutoRunnerService.CalcFixRate(ratePath) : 0,
             Sxx = sxx, Syy = syy, Szz = szz,
             Sxy = sxy, Sxz = sxz, Syz = syz
         };
-    }
-    /// <summary>
-    /// pos 파일의 FIX율(%) = Q=1 에포크 수 / 전체 에포크 수 × 100
-    /// </summary>
-    private static double ReadFixRateFromPosFile(string posFilePath)
-    {
-        if (!File.Exists(posFilePath)) return 0;
-        var quality = File.ReadLines(posFilePath)
-            .Where(line => !line.StartsWith("%") && !string.IsNullOrWhiteSpace(line))
-            .Select(line => line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries))
-            .Where(p => p.Length > 5)
-            .Select(p => p[5])
-            .ToList();
-        return quality.Count == 0 ? 0 : quality.Count(q => q == "1") * 100.0 / quality.Count;
     }
     /// <summary>
     /// pos 파일에서 Fix 해(Q=1)의 평균 좌표(위도/경도/높이) + 표준편차를 읽음
