@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -28,7 +29,12 @@ namespace BaselineSolver.Services
             var html     = File.ReadAllText(templateHtmlPath, Encoding.UTF8);
             // A null session list is replaced with an empty one so the fallback rows built from
             // SessionCount are used.
-            var injected = BuildWindowOnLoad(data, sessions ?? new List<SessionResult>());
+            // The script is built under the invariant culture: JavaScript numbers need a decimal point.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+            string injected;
+            try { injected = BuildWindowOnLoad(data, sessions ?? new List<SessionResult>()); }
+            finally { CultureInfo.CurrentCulture = culture; }
             // If the template has no window.onload block, the HTML is written out unchanged and no
             // data is filled in.
             html         = ReplaceWindowOnLoad(html, injected);
@@ -120,9 +126,8 @@ namespace BaselineSolver.Services
                     // they are shown in local time in the datetime-local format.
                     var startStr  = s.StartTime == default ? "" : s.StartTime.ToLocalTime().ToString("yyyy-MM-ddTHH:mm");
                     var endStr    = s.EndTime   == default ? "" : s.EndTime.ToLocalTime().ToString("yyyy-MM-ddTHH:mm");
-                    // When either time is unset the duration is computed anyway, so it can be a
-                    // very large or negative number of hours.
-                    var durHours  = (s.EndTime - s.StartTime).TotalHours;
+                    // When either time is unset the duration is left empty too.
+                    var durHours  = s.StartTime == default || s.EndTime == default ? "" : (s.EndTime - s.StartTime).TotalHours.ToString("F1");
                     // A non-positive average satellite count falls back to 8 so the row is never
                     // 0.
                     var sv        = s.AverageSatelliteCount > 0 ? s.AverageSatelliteCount : 8.0;
@@ -134,7 +139,7 @@ namespace BaselineSolver.Services
                     sb.AppendLine($"    sesid:    {Js(sesLabel)},");
                     sb.AppendLine($"    start:    {Js(startStr)},");
                     sb.AppendLine($"    end:      {Js(endStr)},");
-                    sb.AppendLine($"    dur:      '{durHours:F1}',");
+                    sb.AppendLine($"    dur:      '{durHours}',");
                     sb.AppendLine($"    sv:       '{sv:F0}',");
                     sb.AppendLine($"    rx: '{rx}',");
                     sb.AppendLine("    pdop:     '2.0',");
@@ -162,9 +167,6 @@ namespace BaselineSolver.Services
             sb.AppendLine($"  document.getElementById('net_n').value = {data.ObservationCount};");
             sb.AppendLine($"  document.getElementById('net_u').value = {data.UnknownCount};");
             sb.AppendLine($"  document.getElementById('net_f').value = {data.DegreesOfFreedom};");
-            // Numbers are formatted with the current culture; a culture that uses a comma as the
-            // decimal separator would produce invalid JavaScript here and in the coordinate and
-            // baseline fields below.
             sb.AppendLine($"  document.getElementById('net_sigma0').value = {data.Sigma0:F6};");
             // The test statistic is sigma0² times the degrees of freedom, e.g. sigma0 1.2 with f =
             // 10 gives 14.400, compared with the upper 5% point of about 18.3 for f = 10, so it

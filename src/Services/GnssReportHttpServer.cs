@@ -66,8 +66,15 @@ namespace BaselineSolver.Services
             var req  = ctx.Request;
             var resp = ctx.Response;
 
-            // CORS ヘッダー（ローカルHTML実行用）
-            resp.Headers.Add("Access-Control-Allow-Origin", "*");
+            // CORS ヘッダー（ローカルHTML実行用）: only a local file page (Origin "null") or a
+            // localhost page may post; a page of any other site is refused.
+            string? origin = req.Headers["Origin"];
+            if (origin != null && origin != "null" && !(Uri.TryCreate(origin, UriKind.Absolute, out var originUri) && originUri.IsLoopback))
+            {
+                Write(resp, 403, "{\"result\":\"forbidden\"}");
+                return;
+            }
+            resp.Headers.Add("Access-Control-Allow-Origin", origin ?? "null");
             resp.Headers.Add("Access-Control-Allow-Methods", "GET, POST, OPTIONS");
             resp.Headers.Add("Access-Control-Allow-Headers", "Content-Type");
 
@@ -101,7 +108,8 @@ namespace BaselineSolver.Services
                     string formType = "all";
                     try
                     {
-                        var root = JsonDocument.Parse(body).RootElement;
+                        using var doc = JsonDocument.Parse(body);
+                        var root = doc.RootElement;
                         if (root.TryGetProperty("FormType", out var ft))
                             formType = ft.GetString() ?? "all";
                     }

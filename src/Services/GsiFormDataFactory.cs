@@ -348,13 +348,15 @@ namespace BaselineSolver.Services
             // 調整計算結果サマリー
             if (json?.Structured?.Net != null)
             {
-                // Degrees of freedom and sigma come from JSON strings through ParseD. The JSON
-                // gives no iteration count, so it is recorded as 0.
+                // Degrees of freedom and sigma come from JSON strings through ParseD; a missing
+                // degrees of freedom is recorded as 0. The JSON gives no iteration count, so it is
+                // recorded as 0.
                 var net = json.Structured.Net!;
+                double f = ParseD(net.F);
                 form.AdjustmentSummary = new AdjSummary
                 {
                     SigmaUnit        = ParseD(net.Sigma0),
-                    DegreesOfFreedom = (int)ParseD(net.F),
+                    DegreesOfFreedom = double.IsNaN(f) ? 0 : (int)f,
                     Iterations       = 0,
                     Converged        = net.Result == "合格",
                 };

@@ -171,7 +171,7 @@ public class GsiFormExporter
         AppendFormHeader(body, "様式第２－２", "品質評価表　個別表");
 
         var tbl = MakeTable(new uint[] { 1680, 2520, 2520, 1680 });
-        tbl.AppendChild(MakeTRHeader(("品質要素",2000), ("品質要求",3000), ("品質評価方法",3000), ("品質評価結果",2000)));
+        tbl.AppendChild(MakeTRHeader(("品質要素",1680), ("品質要求",2520), ("品質評価方法",2520), ("品質評価結果",1680)));
         foreach (var r in d.QualityItems)
             tbl.AppendChild(MakeTR(MakeTC(r.Element,1680), MakeTC(r.Requirement,2520), MakeTC(r.Method,2520), MakeTC(r.Result,1680)));
         InsertTable(body, tbl);
@@ -198,13 +198,13 @@ public class GsiFormExporter
             InsertTable(body, hTbl);
 
             var tbl = MakeTable(new uint[] { 1000, 1000, 1800, 1000, 1800, 1000, 800 });
-            tbl.AppendChild(MakeTRHeader(("",1200), ("B（緯度）",1200), ("値",2000), ("L（経度）",1200), ("値",2000), ("h（楕円体高）",1200), ("値",1200)));
+            tbl.AppendChild(MakeTRHeader(("",1000), ("B（緯度）",1000), ("値",1800), ("L（経度）",1000), ("値",1800), ("h（楕円体高）",1000), ("値",800)));
             tbl.AppendChild(MakeTR(MakeTH("",1000), MakeTH("",1000), MakeTC(FormatDMS(pt.Latitude),1800),
                 MakeTH("",1000), MakeTC(FormatDMS(pt.Longitude),1800), MakeTH("",1000), MakeTC($"{pt.EllipsoidHeight:F4} m",800)));
-            tbl.AppendChild(MakeTR(MakeTH("",1000), MakeTH("",1200), MakeTC(pt.PlaneX.HasValue?$"{pt.PlaneX:F3} m":"-",2000),
-                MakeTH("",1200), MakeTC(pt.PlaneY.HasValue?$"{pt.PlaneY:F3} m":"-",2000), MakeTH("",1200), MakeTC(pt.CoordSystem??"-",1200)));
-            tbl.AppendChild(MakeTR(MakeTH("",1200), MakeTH("",1200), MakeTC(pt.GeoidHeight.HasValue?$"{pt.GeoidHeight:F3} m":"-",2000),
-                MakeTH("",1200), MakeTC(pt.Elevation.HasValue?$"{pt.Elevation:F3} m":"-",2000), MakeTH("",1200), MakeTC(pt.PillarLength??"-",1200)));
+            tbl.AppendChild(MakeTR(MakeTH("",1000), MakeTH("",1000), MakeTC(pt.PlaneX.HasValue?$"{pt.PlaneX:F3} m":"-",1800),
+                MakeTH("",1000), MakeTC(pt.PlaneY.HasValue?$"{pt.PlaneY:F3} m":"-",1800), MakeTH("",1000), MakeTC(pt.CoordSystem??"-",800)));
+            tbl.AppendChild(MakeTR(MakeTH("",1000), MakeTH("",1000), MakeTC(pt.GeoidHeight.HasValue?$"{pt.GeoidHeight:F3} m":"-",1800),
+                MakeTH("",1000), MakeTC(pt.Elevation.HasValue?$"{pt.Elevation:F3} m":"-",1800), MakeTH("",1000), MakeTC(pt.PillarLength??"-",800)));
             InsertTable(body, tbl);
 
             var deltaTbl = MakeTable(new uint[] { 1680, 1680, 1680, 1680, 1680 });
@@ -233,7 +233,7 @@ public class GsiFormExporter
 
         AppendParagraph(body, "【観測条件】", bold: true);
         var obsTable = MakeTable(new uint[] { 2000, 2600, 2000, 1800 });
-        obsTable.AppendChild(MakeTRHeader(("項目",2500), ("内容",3000), ("項目",2500), ("内容",2000)));
+        obsTable.AppendChild(MakeTRHeader(("項目",2000), ("内容",2600), ("項目",2000), ("内容",1800)));
         foreach (var (label1, val1, label2, val2) in new[]
         {
             ("使用受信機", d.ReceiverModel??"", "アンテナ形式", d.AntennaModel??""),
@@ -247,15 +247,15 @@ public class GsiFormExporter
 
         AppendParagraph(body, "【計算結果（基線）】", bold: true);
         var calcTbl = MakeTable(new uint[] { 1000, 1000, 1150, 1150, 1150, 1150, 1150, 650 });
-        calcTbl.AppendChild(MakeTRHeader(("自点",1200), ("至点",1200), ("ΔX(m)",1400), ("ΔY(m)",1400), ("ΔZ(m)",1400),
-            ("斜距離(m)",1400), ("Fix率(%)",1400), ("判定",600)));
+        calcTbl.AppendChild(MakeTRHeader(("自点",1000), ("至点",1000), ("ΔX(m)",1150), ("ΔY(m)",1150), ("ΔZ(m)",1150),
+            ("斜距離(m)",1150), ("Fix率(%)",1150), ("判定",650)));
         foreach (var r in d.BaselineResults)
         {
             calcTbl.AppendChild(MakeTR(
-                MakeTC(r.FromPoint,1200), MakeTC(r.ToPoint,1200),
-                MakeTC($"{r.DX:F4}",1400), MakeTC($"{r.DY:F4}",1400), MakeTC($"{r.DZ:F4}",1400),
-                MakeTC($"{r.Length:F4}",1400), MakeTC($"{r.FixRate:F1}",1400),
-                MakeTC(r.FixRate>=50?"○":"×",600)));
+                MakeTC(r.FromPoint,1000), MakeTC(r.ToPoint,1000),
+                MakeTC($"{r.DX:F4}",1150), MakeTC($"{r.DY:F4}",1150), MakeTC($"{r.DZ:F4}",1150),
+                MakeTC($"{r.Length:F4}",1150), MakeTC($"{r.FixRate:F1}",1150),
+                MakeTC(r.FixRate>=50?"○":"×",650)));
         }
         InsertTable(body, calcTbl);
 
@@ -286,15 +286,17 @@ public class GsiFormExporter
             infoTbl.AppendChild(MakeTR(MakeTH("",1700), MakeTC(FormatDMS(pt.Latitude),2900), MakeTH("",1700),
                 MakeTC(FormatDMS(pt.Longitude),2100)));
             infoTbl.AppendChild(MakeTR(MakeTH("",1700), MakeTC($"{pt.EllipsoidHeight:F4} m",2900), MakeTH("",1700),
-                MakeTC(pt.Elevation.HasValue?$"{pt.Elevation:F3} m":"-",2500)));
+                MakeTC(pt.Elevation.HasValue?$"{pt.Elevation:F3} m":"-",2100)));
             infoTbl.AppendChild(MakeTR(MakeTH("",1700), MakeTC(pt.BenchmarkType??"",2900), MakeTH("",1700), MakeTC(pt.MarkerNo??"",2100)));
             infoTbl.AppendChild(MakeTR(MakeTH("",1700), MakeTC(d.Surveyor??"",2900), MakeTH("",1700), MakeTC(d.ObsDate??"",2100)));
-            infoTbl.AppendChild(MakeTR(MakeTH("",1700), MakeTC(pt.Remarks??"",6700)));
+            var remarksCell = MakeTC(pt.Remarks??"",6700);
+            remarksCell.TableCellProperties!.TableCellWidth!.InsertAfterSelf(new GridSpan { Val = 3 });
+            infoTbl.AppendChild(MakeTR(MakeTH("",1700), remarksCell));
             InsertTable(body, infoTbl);
 
             AppendParagraph(body, "【要図】", bold: true);
             var mapTbl = MakeTable(new uint[] { 8400 });
-            var mapRow = new TableRow();
+            var mapRow = new TableRow(new TableRowProperties(new TableRowHeight { Val = 6000, HeightType = HeightRuleValues.AtLeast }));
             var mapCell = MakeTC("", 8400);
             mapCell.GetFirstChild<TableCellProperties>();
             mapRow.AppendChild(mapCell);

@@ -251,18 +251,17 @@ namespace BaselineSolver.Services
         }
 
         /// <summary>
-        /// Returns NaN only for NaN input. A null result from the geoid calculation, or any
-        /// exception it throws, yields 0.0. In that case the orthometric height reduces to
-        /// ellipsoid height minus antenna height.
+        /// Returns NaN for NaN input, and when the geoid calculation gives no value (e.g. outside
+        /// the model) or throws, so the orthometric height shows "-" rather than a wrong number.
         /// </summary>
         private static double GetGeoidHeight(double lat, double lon)
         {
             try
             {
                 if (double.IsNaN(lat) || double.IsNaN(lon)) return double.NaN;
-                return GeoidCorrection.CalculateGeoidHeight(lat, lon) ?? 0.0;
+                return GeoidCorrection.CalculateGeoidHeight(lat, lon) ?? double.NaN;
             }
-            catch { return 0.0; }
+            catch { return double.NaN; }
         }
 
         private static double ParseDouble(string s)

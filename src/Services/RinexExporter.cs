@@ -94,7 +94,7 @@ namespace BaselineSolver.Services
             DateTime startTime = first?.StartTime ?? DateTime.UtcNow;
 
             sb.AppendLine(FormatRinex2Header("     2.11           OBSERVATION DATA    G (GPS)             RINEX VERSION / TYPE"));
-            sb.AppendLine(FormatRinex2Line("NormeTro Sigma", "GNSS解析システム", DateTime.Now.ToString("yyyyMMdd HHmmss UTC"), "PGM / RUN BY / DATE"));
+            sb.AppendLine(FormatRinex2Line("NormeTro Sigma", "GNSS解析システム", DateTime.UtcNow.ToString("yyyyMMdd HHmmss UTC"), "PGM / RUN BY / DATE"));
             sb.AppendLine(FormatRinex2Line(markerName, "", "", "MARKER NAME"));
             sb.AppendLine(FormatRinex2Line("", "", "", "MARKER NUMBER"));
             sb.AppendLine(FormatRinex2Line("OPERATOR", "NormeTro Sigma", "", "OBSERVER / AGENCY"));
@@ -104,9 +104,9 @@ namespace BaselineSolver.Services
             sb.AppendLine($"{0.0000,14:F4}{0.0000,14:F4}{0.0000,14:F4}                  ANTENNA: DELTA H/E/N");
             sb.AppendLine($"     4    C1    L1    P2    L2                          # / TYPES OF OBSERV");
             sb.AppendLine($"     1                                                  INTERVAL");
-            // Two-digit year, and the seconds pad with literal zeros to a fixed width; a missing
-            // session uses the current UTC time.
-            sb.AppendLine($"{startTime:  yy    MM    dd    HH    mm   ss.sss0000}     GPS         TIME OF FIRST OBS");
+            // RINEX 5I6,F13.7 (four-digit year, seconds with seven decimals); a missing session
+            // uses the current UTC time.
+            sb.AppendLine($"{startTime:  yyyy    MM    dd    HH    mm   ss.fffffff}     GPS         TIME OF FIRST OBS");
             sb.AppendLine($"{"", 60}END OF HEADER");
             sb.AppendLine($"% NOTE: This is a stub file. Please replace with actual RINEX observation data.");
             File.WriteAllText(path, sb.ToString(), new UTF8Encoding(false));
@@ -117,7 +117,7 @@ namespace BaselineSolver.Services
             var sb = new StringBuilder();
 
             sb.AppendLine(FormatRinex2Header("     2.11           N: GPS NAV DATA                         RINEX VERSION / TYPE"));
-            sb.AppendLine(FormatRinex2Line("NormeTro Sigma", "GNSS解析システム", DateTime.Now.ToString("yyyyMMdd HHmmss UTC"), "PGM / RUN BY / DATE"));
+            sb.AppendLine(FormatRinex2Line("NormeTro Sigma", "GNSS解析システム", DateTime.UtcNow.ToString("yyyyMMdd HHmmss UTC"), "PGM / RUN BY / DATE"));
             sb.AppendLine($"{"", 60}END OF HEADER");
             sb.AppendLine($"% NOTE: This is a stub file. Please replace with actual RINEX navigation data.");
             File.WriteAllText(path, sb.ToString(), new UTF8Encoding(false));

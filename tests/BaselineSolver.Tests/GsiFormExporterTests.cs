@@ -31,5 +31,24 @@ public class GsiFormExporterTests
         Assert.Contains("K1", text);
         Assert.True(body.Descendants<Table>().Count() >= 7);
         Assert.True(body.Descendants<Break>().Count(b => b.Type?.Value == BreakValues.Page) >= 6);
+
+        // Each row fills its table's grid, each cell as wide as the grid columns it spans, and the
+        // point record's sketch-map box is a tall row.
+        foreach (var table in body.Descendants<Table>())
+        {
+            var grid = table.GetFirstChild<TableGrid>()!.Elements<GridColumn>().Select(c => int.Parse(c.Width!.Value!)).ToList();
+            foreach (var row in table.Elements<TableRow>())
+            {
+                int col = 0;
+                foreach (var cell in row.Elements<TableCell>())
+                {
+                    int span = cell.TableCellProperties?.GridSpan?.Val?.Value ?? 1;
+                    Assert.Equal(grid.Skip(col).Take(span).Sum(), int.Parse(cell.TableCellProperties!.TableCellWidth!.Width!.Value!));
+                    col += span;
+                }
+                Assert.Equal(grid.Count, col);
+            }
+        }
+        Assert.Contains(body.Descendants<TableRowHeight>(), h => h.Val!.Value >= 5000);
     }
 }
