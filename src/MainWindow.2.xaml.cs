@@ -43,11 +43,14 @@ public partial class MainWindow : Window
         int pointNo = 1;
         foreach (var result in results)
         {
-            // A point whose latitude or longitude is "-" is left out of the coordinate list.
-            // pointNo only advances for written points, so numbering stays contiguous here but can
-            // drift from the indices used in the baseline section.
+            // A point whose latitude or longitude is "-" is left out of the coordinate list. Its
+            // number is still used up, so the numbers stay the positions (i + 1) that the
+            // baseline section refers to.
             if (result.Lat == "-" || result.Lon == "-")
+            {
+                pointNo++;
                 continue;
+            }
 
             // double.Parse uses the current culture and throws on text it cannot read; Hgt is
             // parsed even though only Lat and Lon are checked for "-".
@@ -81,10 +84,9 @@ public partial class MainWindow : Window
         }
         else
         {
-            // Assumes every result contributes one baseline. Points skipped below for a "-"
-            // coordinate still count here, so the declared count can exceed the number of [n]
-            // blocks written.
-            int baselineCount = results.Count - 1; // 1点固定網なので（N-1）本
+            // One baseline for each point after the base, except points skipped below for a "-"
+            // coordinate.
+            int baselineCount = results.Skip(1).Count(r => r.Lat != "-" && r.Lon != "-"); // 1点固定網なので（N-1）本
             sb.AppendLine($"　（４）観測量：{baselineCount}基線");
             sb.AppendLine("   　　自番号　至番号　");
 
@@ -197,7 +199,7 @@ public partial class MainWindow : Window
         sb.AppendLine(" ");
 
         // 固定点を除く全点で観測量を構成
-        int baselineCount = results.Count - 1; // 1点固定網なので（N-1）本
+        int baselineCount = results.Where((r, i) => i + 1 != fixedPointNo && r.Lat != "-" && r.Lon != "-").Count(); // 1点固定網なので（N-1）本
         sb.AppendLine($"　（４）観測量：{baselineCount}基線");
         sb.AppendLine("   　　自番号　至番号　");
 
@@ -267,7 +269,10 @@ public partial class MainWindow : Window
         int degrees = (int)Math.Floor(Math.Abs(decimalDegree));
         double minutesDecimal = (Math.Abs(decimalDegree) - degrees) * 60;
         int minutes = (int)Math.Floor(minutesDecimal);
-        double seconds = (minutesDecimal - minutes) * 60;
+        double seconds = Math.Round((minutesDecimal - minutes) * 60, 4);
+        // A seconds value that rounds up to 60 is carried into the minutes (and degrees).
+        if (seconds >= 60) { seconds -= 60; minutes++; }
+        if (minutes >= 60) { minutes -= 60; degrees++; }
 
         // 秒数を2桁で格式化（整数部分を0パディング）
         string secondsStr = seconds.ToString("00.0000");
@@ -395,6 +400,7 @@ public partial class MainWindow : Window
 
             // カスタム構成が選択されている場合、posFilePathsをその構成に合わせて再構築
             Dictionary<string, string> activePosFilePaths = safePosFilePaths;
+            string routeStatus = "";
             if (_lastBaselineRoute != null && !_lastBaselineRoute.IsAutoMode)
             {
                 var newPosPaths = new Dictionary<string, string>();
@@ -445,7 +451,7 @@ public partial class MainWindow : Window
                     .ToList();
 
                 // ステータス表示にカスタム基線構成を付加
-                TxtStatus.Text += $"\nカスタム基線構成: {activePosFilePaths.Count}本 " +
+                routeStatus = $"\nカスタム基線構成: {activePosFilePaths.Count}本 " +
                     $"({string.Join(", ", _lastBaselineRoute.Baselines.Select(b => $"{b.Item1}→{b.Item2}"))})";
             }
 
@@ -468,7 +474,7 @@ public partial class MainWindow : Window
             _networkAnalysisWindow.OnAdjustmentCompleted = OnNetworkAdjustmentCompleted;
             _networkAnalysisWindow.Show();
 
-            TxtStatus.Text = $"網図解析ウィンドウを開きました（固定点{fixedPointNos.Count}点）";
+            TxtStatus.Text = $"網図解析ウィンドウを開きました（固定点{fixedPointNos.Count}点）" + routeStatus;
         }
         catch (Exception ex)
         {

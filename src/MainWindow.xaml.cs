@@ -54,10 +54,11 @@ namespace BaselineSolver
             // used as the base observation for every rover.
             globalBaseObs = baseObsFiles[0];
 
-            // Nav files are gathered from two separate patterns and passed to the solver together.
-            // A file matching both patterns is listed once per pattern.
+            // Nav files are *.nav and RINEX 2 nav files of any year (.YYn/.YYg/.YYl/.YYq/.YYc/
+            // .YYh/.YYp), passed to the solver together; observation files (.YYo) are not nav.
             var navFiles = Directory.GetFiles(baseDir, "*.nav")
-                .Concat(Directory.GetFiles(baseDir, "*.26*"))
+                .Concat(Directory.GetFiles(baseDir, "*.*").Where(f => System.Text.RegularExpressions.Regex.IsMatch(
+                    Path.GetExtension(f), @"^\.\d\d[nglqchp]$", System.Text.RegularExpressions.RegexOptions.IgnoreCase)))
                 .ToArray();
 
             if (navFiles.Length == 0)

@@ -49,6 +49,7 @@ public class SessionPoint : INotifyPropertyChanged
             OnPropertyChanged();
             OnPropertyChanged(nameof(IsNew));
             OnPropertyChanged(nameof(KindLabel));
+            OnPropertyChanged(nameof(CoordinateSummary));
             // Turning a point into a new point clears its coordinates through the public setters,
             // so CoordinateSummary also refreshes; switching back to known leaves them empty until
             // re-entered.

@@ -227,7 +227,11 @@ namespace BaselineSolver.ViewModels
             RemovePointCommand     = new RelayCommand(RemovePoint);
             BrowseUbxCommand       = new RelayCommand(BrowseUbx);
             BrowsePcvFileCommand   = new RelayCommand(BrowsePcvFile);
-            OpenPcvDatabaseManagerCommand = new RelayCommand(() => _ = OpenPcvDatabaseManagerAsync());
+            OpenPcvDatabaseManagerCommand = new RelayCommand(async () =>
+            {
+                try { await OpenPcvDatabaseManagerAsync(); }
+                catch (Exception ex) { ErrorMessage = $"PCVデータベースの処理に失敗しました: {ex.Message}"; }
+            });
             GenerateBaselinesCommand = new RelayCommand(GenerateBaselines, CanGenerate);
             RunAnalysisCommand       = new RelayCommand(() => _ = RunAnalysisAsync(), CanRun);
             CancelCommand            = new RelayCommand(Cancel, () => _isBusy);

@@ -148,6 +148,9 @@ namespace BaselineSolver.ViewModels
             Nodes.Clear();
             Baselines.Clear();
             LoopResults.Clear();
+            // A reload drops the old network's selected node and half-finished baseline.
+            _pendingFromNode = null;
+            SelectedNode = null;
 
             foreach (var node in nodes)
                 Nodes.Add(node);

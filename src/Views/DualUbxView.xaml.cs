@@ -132,8 +132,10 @@ namespace BaselineSolver.Views
             if (string.IsNullOrWhiteSpace(point.PointName) && !string.IsNullOrWhiteSpace(meta.MarkerName))
                 point.PointName = meta.MarkerName;
             // Blank metadata fields leave the user's values untouched.
-            if (!string.IsNullOrWhiteSpace(meta.AntennaName)) point.AntennaType = meta.AntennaName;
-            if (!string.IsNullOrWhiteSpace(meta.AntennaSerial)) point.AntennaDome = "NONE";
+            // AntennaName is the RINEX antenna type: the type in columns 1-16 and, when present,
+            // the radome in columns 17-20; without a radome the user's dome stays.
+            if (!string.IsNullOrWhiteSpace(meta.AntennaName)) point.AntennaType = meta.AntennaName.Length > 16 ? meta.AntennaName[..16].Trim() : meta.AntennaName;
+            if (meta.AntennaName is { Length: > 16 } antennaName && !string.IsNullOrWhiteSpace(antennaName[16..])) point.AntennaDome = antennaName[16..].Trim();
             // Only a positive height replaces the current one; zero or negative is treated as
             // absent.
             if (meta.AntennaHeight > 0) point.AntennaHeight = meta.AntennaHeight;

@@ -14,6 +14,8 @@ public partial class ElevationCalculatorDialog : Window
 {
     private double? calculatedElevation;
     private double? calculatedGeoidHeight;
+    // The input text of the last successful calculation, copied with its results.
+    private string calculatedInput = "";
 
     public ElevationCalculatorDialog()
     {
@@ -114,6 +116,11 @@ public partial class ElevationCalculatorDialog : Window
             }
 
             // 5. 結果を表示
+            calculatedInput =
+                $"緯度：{TxtLatitude.Text}°\n" +
+                $"経度：{TxtLongitude.Text}°\n" +
+                $"楕円体高：{TxtEllipsoidHeight.Text} m\n" +
+                $"アンテナ高：{TxtAntennaHeight.Text} m\n";
             TxtGeoidHeight.Text = $"{calculatedGeoidHeight.Value:F3} m";
             TxtElevation.Text = $"{calculatedElevation.Value:F3} m";
             TxtFormula.Text = $"{ellipsoidHeight:F3} - {calculatedGeoidHeight.Value:F3} - {antennaHeight:F3} = {calculatedElevation.Value:F3} m";
@@ -144,13 +151,10 @@ public partial class ElevationCalculatorDialog : Window
 
         try
         {
-            // The coordinates are copied as the raw text from the boxes, so any edits made after
-            // calculating are included, while the heights come from the stored results.
+            // The inputs are those of the calculation, so edits made after it are not paired with
+            // its results.
             string result =
-                $"緯度：{TxtLatitude.Text}°\n" +
-                $"経度：{TxtLongitude.Text}°\n" +
-                $"楕円体高：{TxtEllipsoidHeight.Text} m\n" +
-                $"アンテナ高：{TxtAntennaHeight.Text} m\n" +
+                calculatedInput +
                 $"───────────────\n" +
                 $"ジオイド高：{calculatedGeoidHeight.Value:F3} m\n" +
                 $"標高：{calculatedElevation.Value:F3} m";
