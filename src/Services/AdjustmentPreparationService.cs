@@ -157,14 +157,14 @@ namespace BaselineSolver.Services
                 // under the threshold.
                 double relaxedThreshold = Math.Ceiling(maxResidual * 100 + 1) / 100; // cm単位で切り上げ
                 
-                // The warning is written before the retry, but the retry replaces the report, so
-                // this message does not appear in the returned report.
-                report.Warnings.Insert(0, $"残差閾値を自動緩和しました（{thresholds.ResidualThreshold * 100:F0}cm → {relaxedThreshold * 100:F0}cm）");
+                // The warning is put into the report of the retry, which replaces this one.
+                string relaxWarning = $"残差閾値を自動緩和しました（{thresholds.ResidualThreshold * 100:F0}cm → {relaxedThreshold * 100:F0}cm）";
                 
                 thresholds.ResidualThreshold = relaxedThreshold;
                 // The whole pipeline reruns with the relaxed threshold. There is only one retry,
                 // so a still-failing result is returned as it is.
                 report = PrepareForAdjustment(graph, fixedPointId, strategy, thresholds);
+                report.Warnings.Insert(0, relaxWarning);
             }
             
             return report;
@@ -349,6 +349,9 @@ namespace BaselineSolver.Services
                     ? selectedBaselines.Average(b => b.FixRate) 
                     : 0
             };
+            report.FinalBaselineCount = selectedBaselines.Count;
+            report.RemovedBaselineCount = rejectedBaselines.Count;
+            report.AverageFixRate = report.SelectionResult.AverageFixRate;
 
             // 調整用網図
             report.AdjustedGraph = CreateAdjustedGraph(graph, report.SelectionResult);
@@ -362,12 +365,15 @@ namespace BaselineSolver.Services
 
             // 判定
             var validation = report.Constraints.Validate();
-            report.IsReadyForAdjustment = validation.IsValid;
+            report.ExpectedRedundancy = report.Constraints.CalculateDegreesOfFreedom(report.FinalBaselineCount * 3);
+            report.IsReadyForAdjustment = validation.IsValid && report.ExpectedRedundancy >= 0;
 
             if (!validation.IsValid)
             {
                 report.Warnings.AddRange(validation.Errors);
             }
+            if (report.ExpectedRedundancy < 0)
+                report.Warnings.Add("観測量が不足しています。基線を追加してください。");
 
             return report;
         }

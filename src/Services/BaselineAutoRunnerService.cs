@@ -317,8 +317,9 @@ namespace BaselineSolver.Services
                         continue;
                     }
 
-                    string fixedObs = FindObs(fixedName);
-                    string fixedNav = FindNav(fixedName);
+                    // Both points' files come from a session that observed both, so they share epochs.
+                    string fixedObs = FindObs(fixedName, freeName);
+                    string fixedNav = FindNav(fixedName, freeName);
 
                     if (fixedObs == null)
                     {
@@ -327,10 +328,12 @@ namespace BaselineSolver.Services
                     }
 
                     progress?.Report($"基線解析中: {posKey}");
+                    string sessionFreeObs = FindObs(freeName, fixedName);
+                    string sessionFreeNav = FindNav(freeName, fixedName) ?? freeNav;
 
                     // 出力パス生成
                     string outDir = Path.Combine(
-                        Path.GetDirectoryName(Path.GetDirectoryName(freeObs))!, 
+                        Path.GetDirectoryName(Path.GetDirectoryName(sessionFreeObs))!, 
                         "..", "baseline_fixed_to_free",
                         fixedName + "_to_" + freeName);
                     Directory.CreateDirectory(outDir);
@@ -338,14 +341,14 @@ namespace BaselineSolver.Services
                     string posPath = Path.Combine(outDir, $"{fixedName}_to_{freeName}.pos");
 
                     // freeNav を使用し、fixedNav があれば追加
-                    var navFiles = new List<string> { freeNav };
+                    var navFiles = new List<string> { sessionFreeNav };
                     if (fixedNav != null)
                     {
                         navFiles.Add(fixedNav);
                     }
 
                     // freeObs、fixedObs、nav の順に渡す
-                    var args = new List<string> { "-k", confPath, freeObs, fixedObs };
+                    var args = new List<string> { "-k", confPath, sessionFreeObs, fixedObs };
                     args.AddRange(navFiles);
                     args.Add("-o");
                     args.Add(posPath);
@@ -373,27 +376,27 @@ namespace BaselineSolver.Services
 
             return result;
 
-            // 各点名に対して最初に見つかったobsファイルを返す
-            string FindObs(string pointName)
+            // 各点名に対して最初に見つかったobsファイルを返す（withPoint があればその点も観測したセッションから）
+            string FindObs(string pointName, string withPoint = null)
             {
                 // rawDirs order decides priority: the first session containing the file wins.
                 foreach (var rawDir in rawDirs)
                 {
                     string candidate = Path.Combine(rawDir, "project", pointName, "rover.obs");
 
-                    if (File.Exists(candidate))
+                    if (File.Exists(candidate) && (withPoint == null || File.Exists(Path.Combine(rawDir, "project", withPoint, "rover.obs"))))
                         return candidate;
                 }
                 return null;
             }
 
             // 各点名に対して最初に見つかったnavファイルを返す
-            string FindNav(string pointName)
+            string FindNav(string pointName, string withPoint = null)
             {
                 foreach (var rawDir in rawDirs)
                 {
                     string candidate = Path.Combine(rawDir, "project", pointName, "rover.nav");
-                    if (File.Exists(candidate))
+                    if (File.Exists(candidate) && (withPoint == null || File.Exists(Path.Combine(rawDir, "project", withPoint, "rover.obs"))))
                         return candidate;
                 }
                 return null;

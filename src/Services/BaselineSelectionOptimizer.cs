@@ -100,8 +100,9 @@ public class BaselineSelectionOptimizer
 
         result.SelectedCount = result.SelectedBaselines.Count;
         result.RejectedCount = result.RejectedBaselines.Count;
-        // Throws when the graph has no baselines, unlike the other strategies, which return 0.
-        result.AverageFixRate = result.SelectedBaselines.Average(b => b.FixRate);
+        result.AverageFixRate = result.SelectedBaselines.Any()
+            ? result.SelectedBaselines.Average(b => b.FixRate)
+            : 0;
         result.SelectionReason = "最小全域木による独立基線の選択";
 
         return result;
@@ -180,7 +181,9 @@ public class BaselineSelectionOptimizer
         result.RejectedBaselines = graph.Baselines.Where(b => !selected.Contains(b)).ToList();
         result.SelectedCount = result.SelectedBaselines.Count;
         result.RejectedCount = result.RejectedBaselines.Count;
-        result.AverageFixRate = result.SelectedBaselines.Average(b => b.FixRate);
+        result.AverageFixRate = result.SelectedBaselines.Any()
+            ? result.SelectedBaselines.Average(b => b.FixRate)
+            : 0;
         // The count is the number of baselines added beyond the spanning tree.
         result.SelectionReason = $"冗長度を確保（{result.SelectedCount - mst.Count} 本の冗長基線を追加）";
 
@@ -317,9 +320,8 @@ public class BaselineSelectionOptimizer
     /// </summary>
     private static bool WillFormLoop(List<Baseline> existing, Baseline newBaseline)
     {
-        // The fixed size of 1000 means point ids must stay below 1000 here, while
-        // BuildMSTByQuality sizes from the largest id.
-        var uf = new UnionFind(1000);
+        // Sized from the largest point id of these baselines, like BuildMSTByQuality.
+        var uf = new UnionFind(existing.Append(newBaseline).Max(b => Math.Max(b.FromPointId, b.ToPointId)) + 1);
         foreach (var b in existing)
         {
             uf.Union(b.FromPointId, b.ToPointId);

@@ -232,9 +232,10 @@ public class DualUbxSessionService
         proc.BeginOutputReadLine();
         proc.BeginErrorReadLine();
 
-        // Cancellation ends this wait with an OperationCanceledException. The process object is
-        // disposed without being killed.
-        await proc.WaitForExitAsync(ct);
+        // Cancellation ends this wait with an OperationCanceledException after killing the
+        // process.
+        try { await proc.WaitForExitAsync(ct); }
+        catch (OperationCanceledException) { proc.Kill(entireProcessTree: true); throw; }
 
         // Any nonzero exit code is raised as an error that carries the conf name and all of
         // stderr. RunAnalysisAsync then records it in Status.

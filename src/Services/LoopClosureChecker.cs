@@ -75,7 +75,7 @@ namespace BaselineSolver.Services
             foreach (var startNode in graph.Keys.ToList())
             {
                 // Every node is a start point. The same cycle found from other starts or in the
-                // other direction is caught by the sorted key.
+                // other direction is caught by the sorted edge key.
                 DfsLoop(graph, startNode, startNode, new List<string> { startNode }, visitedLoops, allRawLoops, 6);
             }
 
@@ -96,8 +96,8 @@ namespace BaselineSolver.Services
                 {
                     if (path.Count >= 3)
                     {
-                        // 回帰ルート検出: 巡回ノードを正規化して重複除去
-                        string loopKey = string.Join(",", path.OrderBy(x => x));
+                        // 回帰ルート検出: 巡回の辺を正規化して重複除去（同じ点で辺の違うループは別）
+                        string loopKey = string.Join(",", path.Select((n, i) => path[(i + 1) % path.Count] is var m && string.CompareOrdinal(n, m) < 0 ? n + "-" + m : m + "-" + n).OrderBy(x => x, StringComparer.Ordinal));
                         if (!found.Contains(loopKey))
                         {
                             found.Add(loopKey);

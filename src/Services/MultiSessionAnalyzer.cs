@@ -301,9 +301,9 @@ public class MultiSessionAnalyzer
         }
 
         // Fix率の大きな乖離チェック
-        var fixRates = sessions.Select(s => s.AverageFixRate).ToList();
-        // This includes invalid sessions, whose AverageFixRate may never have been set by
+        // Only valid sessions: an invalid one's AverageFixRate may never have been set by
         // ValidateSession.
+        var fixRates = sessions.Where(s => s.IsValid).Select(s => s.AverageFixRate).DefaultIfEmpty().ToList();
         var maxFixRate = fixRates.Max();
         var minFixRate = fixRates.Min();
         

@@ -268,9 +268,8 @@ public static class NetworkAdjustmentService
         sb.AppendLine($"  自由度              : {r.DegreesOfFreedom}");
         sb.AppendLine($"  収束反復数          : {r.IterationCount}");
         sb.AppendLine($"  経験的単位分散 σ₀²  : {r.UnitWeightVariance:E6}");
-        // σ₀ is treated as a length in metres, so multiplying by 1000 shows millimetres. For
-        // example, 0.0021 appears as 2.1000 mm.
-        sb.AppendLine($"  単位重量標準偏差 σ₀ : {r.UnitWeightSigma:E6}  ({r.UnitWeightSigma*1000:F4} mm)");
+        // The weights are inverse baseline covariances, so σ₀ has no unit.
+        sb.AppendLine($"  単位重量標準偏差 σ₀ : {r.UnitWeightSigma:E6}");
         sb.AppendLine();
 
         sb.AppendLine("【ECEF 座標（近似値・改正量・調整値・標準偏差）】");

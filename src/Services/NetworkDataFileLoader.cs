@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Linq;
@@ -69,8 +70,8 @@ public class NetworkDataFileLoader
 
     private void ParseMeta(string line)
     {
-        // Only the first = splits key and value, so a value containing = is cut at its next =.
-        var parts = line.Split('=');
+        // Only the first = splits key and value, so a value may contain =.
+        var parts = line.Split('=', 2);
         if (parts.Length < 2) return;
 
         var key = parts[0].Trim().ToUpper();
@@ -89,12 +90,12 @@ public class NetworkDataFileLoader
 
         try
         {
-            // Parsing uses the current culture, so decimal separators follow the machine settings.
+            // Numbers take a decimal point whatever the machine's culture (the fields are comma-separated).
             int id = int.Parse(parts[0].Trim());
             string name = parts[1].Trim();
-            double latDms = double.Parse(parts[2].Trim());
-            double lonDms = double.Parse(parts[3].Trim());
-            double height = double.Parse(parts[4].Trim());
+            double latDms = double.Parse(parts[2].Trim(), CultureInfo.InvariantCulture);
+            double lonDms = double.Parse(parts[3].Trim(), CultureInfo.InvariantCulture);
+            double height = double.Parse(parts[4].Trim(), CultureInfo.InvariantCulture);
             // Only the exact text 1 marks a fixed point.
             bool isFixed = parts[5].Trim() == "1";
 
@@ -133,15 +134,15 @@ public class NetworkDataFileLoader
         {
             int from = int.Parse(parts[0].Trim());
             int to = int.Parse(parts[1].Trim());
-            double dx = double.Parse(parts[2].Trim());
-            double dy = double.Parse(parts[3].Trim());
-            double dz = double.Parse(parts[4].Trim());
-            double sxx = double.Parse(parts[5].Trim());
-            double sxy = double.Parse(parts[6].Trim());
-            double sxz = double.Parse(parts[7].Trim());
-            double syy = double.Parse(parts[8].Trim());
-            double syz = double.Parse(parts[9].Trim());
-            double szz = double.Parse(parts[10].Trim());
+            double dx = double.Parse(parts[2].Trim(), CultureInfo.InvariantCulture);
+            double dy = double.Parse(parts[3].Trim(), CultureInfo.InvariantCulture);
+            double dz = double.Parse(parts[4].Trim(), CultureInfo.InvariantCulture);
+            double sxx = double.Parse(parts[5].Trim(), CultureInfo.InvariantCulture);
+            double sxy = double.Parse(parts[6].Trim(), CultureInfo.InvariantCulture);
+            double sxz = double.Parse(parts[7].Trim(), CultureInfo.InvariantCulture);
+            double syy = double.Parse(parts[8].Trim(), CultureInfo.InvariantCulture);
+            double syz = double.Parse(parts[9].Trim(), CultureInfo.InvariantCulture);
+            double szz = double.Parse(parts[10].Trim(), CultureInfo.InvariantCulture);
 
             graph.Baselines.Add(new Baseline
             {

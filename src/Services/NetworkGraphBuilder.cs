@@ -60,10 +60,10 @@ public class NetworkGraphBuilder
         // 1. 측점 생성 (NO 기준 그대로 유지)
         foreach (var result in results)
         {
-            // Results whose latitude or longitude is "-" are dropped, so ids stay consecutive
-            // among the kept points only and can differ from the NO numbering used by
+            // Results whose latitude, longitude or height is "-" are dropped, so ids stay
+            // consecutive among the kept points only and can differ from the NO numbering used by
             // fixedPointNos.
-            if (result.Lat == "-" || result.Lon == "-") continue;
+            if (result.Lat == "-" || result.Lon == "-" || result.Hgt == "-") continue;
             // 이 점이 기지점(관리 항목)인지 확인
             var setting = fixedSettings.FirstOrDefault(s => s.PointName == result.FileName);
             bool isFixed = setting != null;
@@ -72,8 +72,6 @@ public class NetworkGraphBuilder
             // are parsed with the invariant culture.
             double lat = useKnownCoord ? setting!.KnownLat : double.Parse(result.Lat);
             double lon = useKnownCoord ? setting!.KnownLon : double.Parse(result.Lon);
-            // Hgt is not checked for "-" here, so a point with a latitude and longitude but no
-            // height makes double.Parse throw.
             double hgt = useKnownCoord ? setting!.KnownHeight : double.Parse(result.Hgt);
             // KnownPoint 소스 기지점: 사용자 입력 표준편차 우선 적용
             // (pos 파일 분산 대신 지정한 신뢰도를 그대로 LS 공분산에 반영)
@@ -502,6 +500,9 @@ public class NetworkGraphBuilder
     {
         // 수치 안정성을 위해 공분산 크기 제약 (|p| <= 0.8·sqrt(var_a·var_b)) 을 강제하여 양정치(PD) 유지
         double vN = sdN * sdN, vE = sdE * sdE, vU = sdU * sdU;
+        // The pos file's cross terms are signed square roots of the covariances (m); squared
+        // with their sign they are covariances (m²).
+        sdNE *= Math.Abs(sdNE); sdEU *= Math.Abs(sdEU); sdUN *= Math.Abs(sdUN);
         // Each covariance is clamped to 0.8 of the product of the two standard deviations. For
         // example, with sdN 0.02 and sdE 0.03 the limit is 0.8·0.0006 = 0.00048, so a correlation
         // above 0.8 is cut to 0.8.

@@ -206,8 +206,9 @@ public class UbxConversionService : IDisposable
         proc.BeginOutputReadLine();
         proc.BeginErrorReadLine();
 
-        // Cancellation stops the wait but does not kill the converter process.
-        await proc.WaitForExitAsync(ct);
+        // Cancellation stops the wait and kills the converter process.
+        try { await proc.WaitForExitAsync(ct); }
+        catch (OperationCanceledException) { proc.Kill(entireProcessTree: true); throw; }
 
         if (proc.ExitCode != 0)
             throw new InvalidOperationException(

@@ -390,9 +390,8 @@ namespace BaselineSolver.ViewModels
                     wnd.ShowAdjustmentResult(adjResult);
                 });
 
-                // UnitWeightSigma is multiplied by 1000 for display in millimetres, which assumes
-                // it is in metres; for example, 0.00234 is shown as σ₀=2.34mm.
-                ProgressMessage = $"解析完了・網平均完了: σ₀={adjResult.UnitWeightSigma * 1000:F2}mm  自由度={adjResult.DegreesOfFreedom}";
+                // UnitWeightSigma has no unit (the weights are inverse baseline covariances).
+                ProgressMessage = $"解析完了・網平均完了: σ₀={adjResult.UnitWeightSigma:F3}  自由度={adjResult.DegreesOfFreedom}";
             }
             catch (OperationCanceledException) { ProgressMessage = "キャンセルされました"; }
             catch (Exception ex) { ErrorMessage = ex.Message; }

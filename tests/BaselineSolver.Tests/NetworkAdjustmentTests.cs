@@ -93,6 +93,9 @@ public class NetworkAdjustmentTests
         var thin = AdjustmentPreparationService.PrepareForAdjustment(Graph(true, false, 98.0, (1, 3)), new List<int> { 1 },
             SelectionStrategy.AllBaselines);
         Assert.False(thin.IsReadyForAdjustment);
+        var thinCustom = AdjustmentPreparationService.PrepareWithCustomSelection(Graph(true, false, 98.0, Full), new List<int> { 1 }, 1);
+        Assert.False(thinCustom.IsReadyForAdjustment);
+        Assert.Equal(-6, thinCustom.ExpectedRedundancy);
     }
 
     [Fact]
@@ -130,6 +133,11 @@ public class NetworkAdjustmentTests
         var hybrid = BaselineSelectionOptimizer.SelectBaselines(graph, quality, SelectionStrategy.Hybrid);
         Assert.InRange(redundancy.SelectedCount, 4, 6);
         Assert.InRange(hybrid.SelectedCount, 4, 6);
+
+        // Point ids of 1000 and more.
+        graph.Points.ForEach(p => p.Id += 1000);
+        graph.Baselines.ForEach(b => { b.FromPointId += 1000; b.ToPointId += 1000; });
+        Assert.InRange(BaselineSelectionOptimizer.SelectBaselines(graph, quality, SelectionStrategy.RedundancyBased).SelectedCount, 4, 6);
     }
 
     [Fact]
@@ -142,7 +150,12 @@ public class NetworkAdjustmentTests
             "[BASELINES]\n1,2,-900.5,-260.25,455.75,1e-5,0,0,1e-5,0,2e-5\n");
         var loader = new NetworkDataFileLoader();
 
-        var graph = loader.Load(path);
+        // On a machine whose culture writes a decimal comma.
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        NetworkGraph graph;
+        try { graph = loader.Load(path); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
 
         Assert.Equal("Test net", loader.Title);
         Assert.Equal(2, graph.TotalPoints);
@@ -218,5 +231,14 @@ public class NetworkAdjustmentTests
         var toP3 = (Baseline)CallBuilder("CreateBaseline", 1, autoPairs[1].From, autoPairs[1].To, autoPairs[1].Key, auto, cache)!;
         Assert.Equal(new[] { "P2|S1", "P3|S1" }, autoPairs.Select(p => p.Key));
         Assert.Equal(xyz[2].Y - xyz[0].Y, toP3.DY, 3);
+    }
+
+    [Fact]
+    public void PosCrossTermsAreSignedRootsOfTheCovariances()
+    {
+        // At 0°N 0°E, X is up, Y east and Z north; a pos sdne of -0.01 m is a covariance of -1e-4 m².
+        var cov = ((double, double, double, double, double, double))CallBuilder("NeuToXyzCovariance", 0.02, 0.03, 0.05, -0.01, 0.0, 0.0, 0.0, 0.0)!;
+        Assert.Equal(-1e-4, cov.Item6, 9);
+        Assert.Equal(0.0025, cov.Item1, 9);
     }
 }

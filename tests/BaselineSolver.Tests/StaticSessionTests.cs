@@ -195,4 +195,31 @@ public class StaticSessionTests
         var pos = keys["P1→P2"];
         Assert.Contains(File.ReadLines(pos), l => !l.StartsWith("%") && l.Split(' ', StringSplitOptions.RemoveEmptyEntries)[5] == "1");
     }
+
+    [Fact]
+    public async Task FixedToFreeRunTakesBothPointsFromOneSession()
+    {
+        var (obs, nav) = GnssTestData.Write(Path.Combine(Dir, "f2f", "gen"), new[] { ("K1", 35.0, 139.0, 50.0), ("F1", 35.001, 139.002, 51.0), ("X1", 35.002, 139.0, 50.0) }, 30);
+        string Raw(string name, params string[] points)
+        {
+            var raw = Path.Combine(Dir, "f2f", name);
+            foreach (var p in points)
+            {
+                Directory.CreateDirectory(Path.Combine(raw, "project", p));
+                File.Copy(obs[p], Path.Combine(raw, "project", p, "rover.obs"));
+                File.Copy(nav, Path.Combine(raw, "project", p, "rover.nav"));
+            }
+            return raw;
+        }
+        var conf = Path.Combine(Dir, "f2f", "f2f.conf");
+        File.WriteAllText(conf, Rnx2RtkpConfBuilder.Build(new Rnx2RtkpSettings()));
+
+        // F1 is in both sessions, the fixed point K1 only in the second.
+        var keys = await BaselineAutoRunnerService.RunFixedToFreeBaselinesAsync(
+            new[] { "K1" }, new[] { "F1" }, new[] { Raw("raw1", "F1", "X1"), Raw("raw2", "K1", "F1") }, conf, GnssTestData.Tool("rnx2rtkp"), new Dictionary<string, string>());
+
+        var pos = keys["K1→F1"];
+        Assert.Contains(Path.Combine("raw2", "project"), pos);
+        Assert.Contains(File.ReadLines(pos), l => !l.StartsWith("%") && l.Split(' ', StringSplitOptions.RemoveEmptyEntries)[5] == "1");
+    }
 }
