@@ -128,36 +128,36 @@ namespace BaselineSolver.Services
         private static void WriteAtx(string outputPath, List<JsimAntenna> antennas)
         {
             var sb = new StringBuilder();
-            sb.AppendLine("     1.4            A                        ANTEX VERSION / SYSREF");
-            sb.AppendLine("                                             END OF HEADER");
+            sb.AppendLine("     1.4            A".PadRight(60) + "ANTEX VERSION / SYSREF");
+            sb.AppendLine("".PadRight(60) + "END OF HEADER");
 
             foreach (var ant in antennas)
             {
-                // Type欄: アンテナ名(20桁) + ドーム(5桁) を60桁に揃える
-                string typeField = (ant.AntType.PadRight(20) + ant.DomeCode.PadRight(5)).PadRight(60);
-                sb.AppendLine($"{typeField}START OF ANTENNA");
-                sb.AppendLine($"{("".PadRight(60))}TYPE / SERIAL NO");
+                // TYPE / SERIAL NO 欄: アンテナ名(16桁) + ドーム(4桁) を60桁に揃える
+                string typeField = (ant.AntType.PadRight(16) + ant.DomeCode.PadRight(4)).PadRight(60);
+                sb.AppendLine($"{("".PadRight(60))}START OF ANTENNA");
+                sb.AppendLine($"{typeField}TYPE / SERIAL NO");
                 // Zenith runs 0 to 90 in steps of 5, which gives 19 NOAZI values. This matches the
                 // padding in ParsePcvValues.
                 sb.AppendLine($"   0.0  90.0   5.0{"".PadRight(42)}ZEN1 / ZEN2 / DZEN");
-                sb.AppendLine($"   0.0{"".PadRight(55)}DAZI");
-                sb.AppendLine($"   G01{"".PadRight(57)}START OF FREQUENCY");
+                sb.AppendLine($"   0.0{"".PadRight(54)}DAZI");
+                sb.AppendLine($"   G01{"".PadRight(54)}START OF FREQUENCY");
                 sb.AppendLine($"{ant.L1OffsetN,10:F2}{ant.L1OffsetE,10:F2}{ant.L1OffsetU,10:F2}{"".PadRight(30)}NORTH / EAST / UP");
                 sb.Append("   NOAZI");
                 foreach (double v in ant.L1Pcv) sb.Append($"{v,8:F2}");
                 sb.AppendLine();
-                sb.AppendLine($"   G01{"".PadRight(57)}END OF FREQUENCY");
+                sb.AppendLine($"   G01{"".PadRight(54)}END OF FREQUENCY");
 
                 // The G02 block is written only when L2 has a nonzero up offset or PCV. North and
                 // east alone do not trigger it.
                 if (ant.L2OffsetU != 0.0 || HasNonZero(ant.L2Pcv))
                 {
-                    sb.AppendLine($"   G02{"".PadRight(57)}START OF FREQUENCY");
+                    sb.AppendLine($"   G02{"".PadRight(54)}START OF FREQUENCY");
                     sb.AppendLine($"{ant.L2OffsetN,10:F2}{ant.L2OffsetE,10:F2}{ant.L2OffsetU,10:F2}{"".PadRight(30)}NORTH / EAST / UP");
                     sb.Append("   NOAZI");
                     foreach (double v in ant.L2Pcv) sb.Append($"{v,8:F2}");
                     sb.AppendLine();
-                    sb.AppendLine($"   G02{"".PadRight(57)}END OF FREQUENCY");
+                    sb.AppendLine($"   G02{"".PadRight(54)}END OF FREQUENCY");
                 }
 
                 sb.AppendLine($"{"".PadRight(60)}END OF ANTENNA");
@@ -212,7 +212,8 @@ namespace BaselineSolver.Services
         {
             var values = new List<double>();
             int lineCount = 0;
-            while (i < lines.Length && lineCount < 2)
+            // Up to two lines, ending once the 19 values are read (they may fit on one line).
+            while (i < lines.Length && lineCount < 2 && values.Count < 19)
             {
                 string line = lines[i].TrimEnd('\r');
                 if (string.IsNullOrWhiteSpace(line))

@@ -48,14 +48,21 @@ namespace BaselineSolver.ViewModels
             ImportJsimaCommand = new RelayCommand(async () => await ImportJsimaAsync());
 
             // The task is not awaited in the constructor, so the summary shows "読込中..." until it
-            // finishes, and an exception from initialization is never observed here.
+            // finishes; a failure is shown in the summary.
             _ = InitializeAsync();
         }
 
         private async Task InitializeAsync()
         {
-            await _pcvDb.InitializeAsync();
-            await RefreshSummaryAsync();
+            try
+            {
+                await _pcvDb.InitializeAsync();
+                await RefreshSummaryAsync();
+            }
+            catch (Exception ex)
+            {
+                SummaryText = "✗ データベースを開けませんでした: " + ex.Message;
+            }
         }
 
         private async Task ImportAntexAsync()

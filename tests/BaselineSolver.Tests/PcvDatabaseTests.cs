@@ -46,13 +46,16 @@ public class PcvDatabaseTests
 
     private string WriteJsim()
     {
-        // type (16) + dome (4) + description; L1 N/E/U; 19 PCV values over two lines; the same for L2
+        // type (16) + dome (4) + description; L1 N/E/U; 19 PCV values over two lines; the same for L2;
+        // then an antenna whose 19 values fit on one line
         var l1 = string.Join(" ", Enumerable.Range(0, 10).Select(i => (i * 0.5).ToString("F1", CultureInfo.InvariantCulture)));
         var l1b = string.Join(" ", Enumerable.Range(10, 9).Select(i => (i * 0.5).ToString("F1", CultureInfo.InvariantCulture)));
         var text = "FILE=test.jsim\n" +
                    "JAVRINGANT_DM   SCIS  JAVAD choke ring\n" +
                    " 0.5 -0.2 90.1\n " + l1 + "\n " + l1b + "\n" +
-                   " 0.3 -0.1 110.2\n " + l1 + "\n " + l1b + "\n";
+                   " 0.3 -0.1 110.2\n " + l1 + "\n " + l1b + "\n" +
+                   "TRM57971.00     NONE  Trimble zephyr 2\n" +
+                   " 0.4 -0.3 80.0\n " + l1 + " " + l1b + "\n 0.2 -0.2 95.0\n " + l1 + " " + l1b + "\n";
         Directory.CreateDirectory(_dir);
         var path = Path.Combine(_dir, "test.001");
         File.WriteAllText(path, text);
@@ -67,7 +70,7 @@ public class PcvDatabaseTests
         await db.InitializeAsync();
 
         Assert.Equal(1, await db.ImportAntexFileAsync(WriteAntex(), "igs20"));
-        Assert.Equal(1, await db.ImportJsimaFileAsync(WriteJsim(), "jsim"));
+        Assert.Equal(2, await db.ImportJsimaFileAsync(WriteJsim(), "jsim"));
 
         var trm = (await db.LookupAsync("TRM55971.00", "NONE", "igs20"))!;
         Assert.Equal((1.1, -0.5, 66.4), trm.Pco["G01"]);
@@ -80,8 +83,11 @@ public class PcvDatabaseTests
         Assert.Equal(110.2, jav.Pco["G02"].Up);
         Assert.Equal(19, jav.NoAziPcv["G01"].Count);
         Assert.Equal(4.5, jav.NoAziPcv["G01"][45.0]);   // the 10th value, zenith 45°
+        var zephyr = (await db.LookupAsync("TRM57971.00", "NONE", "jsim"))!;
+        Assert.Equal(95.0, zephyr.Pco["G02"].Up);
+        Assert.Equal(9.0, zephyr.NoAziPcv["G02"][90.0]);
         Assert.Null(await db.LookupAsync("TRM55971.00", "SCIS", "igs20"));
-        Assert.Equal(new Dictionary<string, int> { ["igs20"] = 1, ["jsim"] = 1 }, await db.GetImportSummaryAsync());
+        Assert.Equal(new Dictionary<string, int> { ["igs20"] = 1, ["jsim"] = 2 }, await db.GetImportSummaryAsync());
 
         // The export is read back by ANTEX readers (type and radome in TYPE / SERIAL NO) and by the antenna list.
         var atx = Path.Combine(_dir, "out", "pcv_from_db.atx");
@@ -91,6 +97,10 @@ public class PcvDatabaseTests
         Assert.Equal("NONE", back.DomeCode);
         Assert.Equal(66.4, back.Frequencies["G01"].UpMm);
         Assert.Equal(-3.6, back.Frequencies["G01"].NoAziPcv[90.0]);
+        Assert.All(File.ReadLines(atx).Where(l => l.Contains("OF FREQUENCY")), l => Assert.Matches("^.{60}(START|END) OF FREQUENCY$", l));
+        var bare = $"bs_pcv_{Guid.NewGuid():N}.atx";   // a bare file name, in the working folder
+        Assert.Equal(1, await db.ExportFullAtxAsync("igs20", bare));
+        File.Delete(bare);
         Assert.Equal(new[] { "NONE" }, JsimToAtxConverter.GetAntennaCatalog(atx)["TRM55971.00"]);
         Assert.Equal(new[] { "SCIS" }, JsimToAtxConverter.GetAntennaCatalog(WriteJsim())["JAVRINGANT_DM"]);
     }

@@ -225,16 +225,15 @@ ON CONFLICT(antenna_id, freq_code) DO UPDATE SET
     private static async Task ReplacePcvAziAsync(SqliteConnection conn, SqliteTransaction tx,
         long antennaId, string freqCode, AntexFrequencyData data)
     {
-        // Returns before the delete, so a re-import whose data has no azimuth grid leaves any
-        // azimuth rows already stored for this frequency in place.
-        if (data.AziPcv.Count == 0) return; // no azimuth grid
-
+        // The delete comes first, so a re-import whose data has no azimuth grid also removes the
+        // azimuth rows stored by an earlier import.
         using var del = conn.CreateCommand();
         del.Transaction = tx;
         del.CommandText = "DELETE FROM pcv_azi WHERE antenna_id = $id AND freq_code = $freq;";
         del.Parameters.AddWithValue("$id", antennaId);
         del.Parameters.AddWithValue("$freq", freqCode);
         await del.ExecuteNonQueryAsync();
+        if (data.AziPcv.Count == 0) return; // no azimuth grid
 
         foreach (var (azimuth, zenithMap) in data.AziPcv)
         {
@@ -302,9 +301,8 @@ ON CONFLICT(antenna_id, freq_code) DO UPDATE SET
             written++;
         }
 
-        // GetDirectoryName returns null for a root path and an empty string for a bare file name;
-        // CreateDirectory is given "." for the null case.
-        Directory.CreateDirectory(Path.GetDirectoryName(outputPath) ?? ".");
+        // The full path always has a directory, also for a bare file name.
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outputPath)) ?? ".");
         await File.WriteAllTextAsync(outputPath, sb.ToString(), Encoding.ASCII);
         return written;
     }
@@ -323,9 +321,9 @@ ON CONFLICT(antenna_id, freq_code) DO UPDATE SET
 
         foreach (var (freqCode, (north, east, up)) in data.Pco)
         {
-            // Frequency codes are written after three spaces and padded by 57, so a
-            // three-character code puts the label at column 61.
-            sb.AppendLine($"   {freqCode}{"".PadRight(57)}START OF FREQUENCY");
+            // Frequency codes are written after three spaces and padded to 60 columns, so the
+            // label starts at column 61.
+            sb.AppendLine($"   {freqCode}".PadRight(60) + "START OF FREQUENCY");
             sb.AppendLine(CultureInfo.InvariantCulture, $"{north,10:F2}{east,10:F2}{up,10:F2}{"".PadRight(30)}NORTH / EAST / UP");
 
             // NOAZI row: values in ascending zenith order.
@@ -340,7 +338,7 @@ ON CONFLICT(antenna_id, freq_code) DO UPDATE SET
             }
             sb.AppendLine();
 
-            sb.AppendLine($"   {freqCode}{"".PadRight(57)}END OF FREQUENCY");
+            sb.AppendLine($"   {freqCode}".PadRight(60) + "END OF FREQUENCY");
         }
 
         sb.AppendLine($"{"".PadRight(60)}END OF ANTENNA");
