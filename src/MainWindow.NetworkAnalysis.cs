@@ -58,7 +58,7 @@ public partial class MainWindow : Window
             double lon = double.Parse(result.Lon);
             double hgt = double.Parse(result.Hgt);
 
-            // 格式化座標
+            // 座標を度分秒に整形
             string latDms = DecimalDegreeToDMS(lat);
             string lonDms = DecimalDegreeToDMS(lon);
 
@@ -143,12 +143,12 @@ public partial class MainWindow : Window
 
         // Encoding.UTF8 writes a byte-order mark. The full-width characters in the header need a
         // Unicode-capable reader on the consuming side.
-        System.IO.File.WriteAllText(outputPath, sb.ToString(), Encoding.UTF8);
+        File.WriteAllText(outputPath, sb.ToString(), Encoding.UTF8);
     }
 
     /// <summary>
     /// 三次元網平均計算用ファイルを出力
-    /// 固定点選択対応版
+    /// 固定点選択あり
     /// </summary>
     private void ExportStrictNetworkFormatComplete(string outputPath, List<AnalysisResult> results, Dictionary<string, string> posFilePaths, string projectName, int fixedPointNo)
     {
@@ -177,7 +177,7 @@ public partial class MainWindow : Window
             double lon = double.Parse(result.Lon);
             double hgt = double.Parse(result.Hgt);
 
-            // 格式化座標
+            // 座標を度分秒に整形
             string latDms = DecimalDegreeToDMS(lat);
             string lonDms = DecimalDegreeToDMS(lon);
 
@@ -255,7 +255,7 @@ public partial class MainWindow : Window
 
         sb.AppendLine("　");
 
-        System.IO.File.WriteAllText(outputPath, sb.ToString(), Encoding.UTF8);
+        File.WriteAllText(outputPath, sb.ToString(), Encoding.UTF8);
     }
 
     /// <summary>
@@ -274,7 +274,7 @@ public partial class MainWindow : Window
         if (seconds >= 60) { seconds -= 60; minutes++; }
         if (minutes >= 60) { minutes -= 60; degrees++; }
 
-        // 秒数を2桁で格式化（整数部分を0パディング）
+        // 秒数を2桁で整形（整数部分を0パディング）
         string secondsStr = seconds.ToString("00.0000");
         string dms = $"{degrees:D3}{minutes:D2}{secondsStr}";
 
@@ -396,8 +396,6 @@ public partial class MainWindow : Window
 
             _lastFixedSettings = fixedSettingDialog.ResultSettings;
 
-            var fixedSettings = _lastFixedSettings;
-
             // カスタム構成が選択されている場合、posFilePathsをその構成に合わせて再構築
             Dictionary<string, string> activePosFilePaths = safePosFilePaths;
             string routeStatus = "";
@@ -452,15 +450,15 @@ public partial class MainWindow : Window
 
                 // ステータス表示にカスタム基線構成を付加
                 routeStatus = $"\nカスタム基線構成: {activePosFilePaths.Count}本 " +
-                    $"({string.Join(", ", _lastBaselineRoute.Baselines.Select(b => $"{b.Item1}→{b.Item2}"))})";
+                    $"({string.Join(", ", _lastBaselineRoute.Baselines.Select(b => $"{b.From}→{b.To}"))})";
             }
 
-            // 網図を構築（調整準備フェーズ対応）
+            // 網図を構築
             TxtStatus.Text = "網図を構築中...";
             var graph = NetworkGraphBuilder.BuildFromAnalysisResults(
                 groupedResults,
                 activePosFilePaths,   // ← カスタム構成の場合はカスタムパスを使用
-                fixedSettings);       // ← 固定点設定（座標・精度）を渡す
+                _lastFixedSettings);  // ← 固定点設定（座標・精度）を渡す
 
             _lastNetworkGraph = graph;
             // A new graph invalidates any earlier preparation report, which belonged to the
@@ -498,14 +496,6 @@ public partial class MainWindow : Window
         try
         {
             TxtStatus.Text = "調整準備を実行中...";
-
-            // 網図解析結果を確認
-            if (_lastNetworkGraph == null)
-            {
-                MessageBox.Show("先に「網図解析」を実行してください。", "エラー",
-                    MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
 
             // 選択された固定点を取得
             var fixedPointIds = _lastNetworkGraph.Points

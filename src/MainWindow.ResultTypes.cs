@@ -7,8 +7,6 @@ using System.Text.Unicode;
 using System.Windows.Media;
 using BaselineSolver.Models;
 using BaselineSolver.Services;
-// Alias types to avoid ambiguity with WPF types
-using WpfColor = System.Windows.Media.Color;
 
 namespace BaselineSolver;
 

@@ -153,7 +153,7 @@ namespace BaselineSolver
             var filter = new QualityFilter(GetCurrentFilterSettings());
             var filterResult = filter.ApplyFilter(dataPoints);
 
-            // Pos.csモデルを使用して解析結果を取得
+            // PosRecord モデルで解析結果を取得
             var posRecords = ReadPosFile(pos);
             // The filter result comes from the same .pos file, so both parses must read the same
             // epochs.
@@ -178,11 +178,11 @@ namespace BaselineSolver
                     sessionResult.EndTime = end;
 
                 // 平均衛星数
-                var avgStds = posRecords.Average(r => r.Ns);
+                var avgSatellites = posRecords.Average(r => r.Ns);
                 // The session keeps the largest per-file average rather than an overall mean. For
                 // example, files averaging 8.2 and 10.5 satellites give 10.5.
-                if (avgStds > sessionResult.AverageSatelliteCount)
-                    sessionResult.AverageSatelliteCount = avgStds;
+                if (avgSatellites > sessionResult.AverageSatelliteCount)
+                    sessionResult.AverageSatelliteCount = avgSatellites;
             }
 
             Console.WriteLine($"[{name}] フィルタリング: {filterResult.ValidPoints}/{filterResult.TotalPoints} 点有効");
@@ -416,7 +416,7 @@ File.WriteAllText(
                 TxtBaseDir.Text = dlg.FolderName;
         }
 
-        // ⑤ 調整準備（新機能）
+        // ⑤ 調整準備
         private void BtnAdjustmentPreparation_Click(object sender, RoutedEventArgs e)
         {
             // 前提条件チェック
@@ -444,7 +444,7 @@ File.WriteAllText(
             ExecuteAdjustmentPreparation();
         }
 
-        // ⑥ 品質評価（新機能）
+        // ⑥ 品質評価
         private void BtnQualityReport_Click(object sender, RoutedEventArgs e)
         {
             // 前提条件チェック
@@ -466,7 +466,7 @@ File.WriteAllText(
             ShowBaselineQualityReport();
         }
 
-        // ⑦ 最適解選択の比較（新機能）
+        // ⑦ 最適解選択の比較
         private void BtnCompareStrategies_Click(object sender, RoutedEventArgs e)
         {
             // 前提条件チェック
@@ -596,7 +596,7 @@ File.WriteAllText(
                     BasePos3 = "314.66763836"
                 };
 
-            // ★ Settings オブジェクトを渡す
+            // Settings オブジェクトを渡す
             var setting =
                 BaselineSolver.Services.Rnx2RtkpConfBuilder.Build(vm.Settings);
         }
@@ -717,7 +717,6 @@ File.WriteAllText(
 
 
 
-        // Phase 4-C追加ハンドラ
         private void BtnExportGeoJson_Click(object sender, RoutedEventArgs e)
         {
             // 前提条件チェック
