@@ -195,13 +195,9 @@ public sealed class SkyPlotViewModel : INotifyPropertyChanged
         // each other; only the smallest Freq is kept.
         return epochRecords
             .GroupBy(r => r.SatId)
-            .Select(g =>
-            {
-                var pick = g
-                    .OrderBy(r => r.Freq)              // Freq の小さいものを優先
-                    .First();
-                return pick;
-            })
+            .Select(g => g
+                .OrderBy(r => r.Freq)              // Freq の小さいものを優先
+                .First())
             .ToList();
     }
 

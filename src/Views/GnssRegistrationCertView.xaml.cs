@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
-using MainWindow = BaselineSolver.MainWindow;
 
 namespace BaselineSolver.Views
 {
@@ -389,7 +388,7 @@ namespace BaselineSolver.Views
 
             public (double lat, double lon, double h) ShimodateNow { get; set; }
             public (double lat, double lon, double h) MoriyaNow { get; set; }
-            public (double lat, double lon, double h) DejiamNow { get; set; }
+            public (double lat, double lon, double h) DejimaNow { get; set; }
         }
 
         // セミ・ダイナミック補正適用（今期のΔ座標を計算し、補正後の座標セットを返す）
@@ -499,7 +498,7 @@ namespace BaselineSolver.Views
 
                 ShimodateNow = (shimodate_lat_now, shimodate_lon_now, shimodate_h_now),
                 MoriyaNow = (moriya_lat_now, moriya_lon_now, moriya_h_now),
-                DejiamNow = (dejima_lat_now, dejima_lon_now, dejima_h_now)
+                DejimaNow = (dejima_lat_now, dejima_lon_now, dejima_h_now)
             };
         }
 
@@ -547,7 +546,7 @@ namespace BaselineSolver.Views
                 sb.AppendLine("【セミ・ダイナミック補正後の今期座標（確認用）】");
                 sb.AppendLine($"  下館: φ={closureResult.ShimodateNow.lat:F9}° λ={closureResult.ShimodateNow.lon:F9}° h={closureResult.ShimodateNow.h:F4}m");
                 sb.AppendLine($"  守谷: φ={closureResult.MoriyaNow.lat:F9}° λ={closureResult.MoriyaNow.lon:F9}° h={closureResult.MoriyaNow.h:F4}m");
-                sb.AppendLine($"  出島: φ={closureResult.DejiamNow.lat:F9}° λ={closureResult.DejiamNow.lon:F9}° h={closureResult.DejiamNow.h:F4}m");
+                sb.AppendLine($"  出島: φ={closureResult.DejimaNow.lat:F9}° λ={closureResult.DejimaNow.lon:F9}° h={closureResult.DejimaNow.h:F4}m");
 
                 return sb.ToString();
             }
@@ -623,13 +622,11 @@ namespace BaselineSolver.Views
                         new RunProperties(new FontSize { Val = "16" }),
                         new Text("【セミ・ダイナミック補正後の今期座標（確認用）】"))), sectPr);
 
-                // Item1, Item2 and Item3 are latitude, longitude and height in the order
-                // ApplySemiDynamic returns them.
                 var coordRows = new[]
                 {
-                    ("下館", closureResult.ShimodateNow.Item1, closureResult.ShimodateNow.Item2, closureResult.ShimodateNow.Item3),
-                    ("守谷", closureResult.MoriyaNow.Item1, closureResult.MoriyaNow.Item2, closureResult.MoriyaNow.Item3),
-                    ("出島", closureResult.DejiamNow.Item1, closureResult.DejiamNow.Item2, closureResult.DejiamNow.Item3)
+                    ("下館", closureResult.ShimodateNow.lat, closureResult.ShimodateNow.lon, closureResult.ShimodateNow.h),
+                    ("守谷", closureResult.MoriyaNow.lat, closureResult.MoriyaNow.lon, closureResult.MoriyaNow.h),
+                    ("出島", closureResult.DejimaNow.lat, closureResult.DejimaNow.lon, closureResult.DejimaNow.h)
                 };
 
                 foreach (var (bsName, lat, lon, h) in coordRows)
