@@ -568,7 +568,7 @@ public partial class MainWindow : Window
             report.AppendLine("=== 基線品質評価レポート ===");
             report.AppendLine();
             report.AppendLine($"総基線数: {summary.TotalBaselines}");
-            report.AppendLine($"平均Fix率: {summary.AverageFix率:F1}%");
+            report.AppendLine($"平均Fix率: {summary.AverageFixRate:F1}%");
             report.AppendLine($"平均残差: {summary.AverageResidual:F4}m");
             report.AppendLine();
             report.AppendLine("【品質分布】");

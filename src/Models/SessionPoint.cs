@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
-using System.Linq;  // ★DateTimePickerテンプレ用：Enumerable.Range に必要
+using System.Linq;
 using System.Runtime.CompilerServices;
 
 namespace BaselineSolver.Models;

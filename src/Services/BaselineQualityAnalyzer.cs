@@ -198,7 +198,7 @@ public class BaselineQualityAnalyzer
             FairCount = results.Count(r => r.QualityLevel == QualityLevel.Fair),
             PoorCount = results.Count(r => r.QualityLevel == QualityLevel.Poor),
             AbnormalCount = results.Count(r => r.IsAbnormal),
-            AverageFix率 = results.Average(r => r.FixRate),
+            AverageFixRate = results.Average(r => r.FixRate),
             AverageResidual = results.Average(r => r.ResidualNorm)
         };
     }
@@ -215,7 +215,7 @@ public class QualitySummary
     public int FairCount { get; set; }
     public int PoorCount { get; set; }
     public int AbnormalCount { get; set; }
-    public double AverageFix率 { get; set; }
+    public double AverageFixRate { get; set; }
     public double AverageResidual { get; set; }
     /// <summary>
     /// Given as a percentage. Example: 3 abnormal out of 12 gives 25.

@@ -67,7 +67,7 @@ public class BaselineSelectionOptimizer
         SelectionStrategy strategy)
     {
         // Any strategy value not listed falls back to the spanning tree.
-        SelectionResult result = strategy switch
+        return strategy switch
         {
             SelectionStrategy.MinimumSpanningTree => SelectMinimumSpanningTree(graph),
             SelectionStrategy.QualityBased => SelectByQuality(graph, qualityResults),
@@ -76,8 +76,6 @@ public class BaselineSelectionOptimizer
             SelectionStrategy.AllBaselines => SelectAllBaselines(graph),
             _ => SelectMinimumSpanningTree(graph)
         };
-
-        return result;
     }
 
     /// <summary>

@@ -1,23 +1,6 @@
-using BaselineSolver.Models;
+using BaselineSolver.Analysis;
 
 namespace BaselineSolver.Services;
-
-/// <summary>1 エポック分の DOP 計算結果。</summary>
-public sealed class DopResult
-{
-    public DateTime Timestamp { get; init; }
-    public double Gdop { get; init; }
-    public double Pdop { get; init; }
-    public double Hdop { get; init; }
-    public double Vdop { get; init; }
-    public double Tdop { get; init; }
-    public int SatelliteCount { get; init; }
-    /// <summary>4 衛星未満または特異（det≈0）で計算不能な場合 true。</summary>
-    public bool IsInvalid { get; init; }
-
-    public static DopResult Invalid(DateTime ts, int satCount) =>
-        new() { Timestamp = ts, SatelliteCount = satCount, IsInvalid = true };
-}
 
 /// <summary>
 /// 幾何配置行列 H（n×4：[-cosE·sinAz, -cosE·cosAz, -sinE, 1]）から
@@ -28,13 +11,13 @@ public sealed class DopCalculationService
     /// <summary>
     /// usedSatellites = 測位に使用した衛星（仰角マスク除外後、1衛星1レコード）。
     /// </summary>
-    public Analysis.DopResult Calculate(DateTime timestamp,
-        IReadOnlyList<Analysis.SatStatRecord> usedSatellites)
+    public DopResult Calculate(DateTime timestamp,
+        IReadOnlyList<SatStatRecord> usedSatellites)
     {
         int n = usedSatellites.Count;
         // Four unknowns need at least four satellites, so fewer are reported as invalid without
         // building any matrix.
-        if (n < 4) return Analysis.DopResult.Invalid(timestamp, n);
+        if (n < 4) return DopResult.Invalid(timestamp, n);
 
         var H = new double[n, 4];
         for (int i = 0; i < n; i++)
@@ -52,13 +35,13 @@ public sealed class DopCalculationService
 
         var N = Multiply_HtH(H, n);
         if (!TryInvert4x4(N, out var V))
-            return Analysis.DopResult.Invalid(timestamp, n);
+            return DopResult.Invalid(timestamp, n);
 
         // The variance labels are qN and qE, but only their sum feeds HDOP and GDOP, so the order
         // of the first two does not matter.
         double qN = V[0, 0], qE = V[1, 1], qU = V[2, 2], qT = V[3, 3];
 
-        return new Analysis.DopResult
+        return new DopResult
         {
             Epoch = timestamp,
             Gdop = SafeSqrt(qN + qE + qU + qT),
@@ -75,8 +58,8 @@ public sealed class DopCalculationService
     /// エポックごとの DOP。各エポックで衛星ごとに周波数の最小のレコードを1つ取り、
     /// 仰角マスク以上（validOnly なら有効なものだけ）で計算する。
     /// </summary>
-    public IEnumerable<Analysis.DopResult> CalculateSeries(
-        IEnumerable<Analysis.SatStatRecord> records, double maskAngleDeg, bool validOnly)
+    public IEnumerable<DopResult> CalculateSeries(
+        IEnumerable<SatStatRecord> records, double maskAngleDeg, bool validOnly)
     {
         foreach (var epoch in records.GroupBy(r => r.Epoch).OrderBy(g => g.Key))
         {

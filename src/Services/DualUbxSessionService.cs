@@ -12,7 +12,7 @@ namespace BaselineSolver.Services;
 /// </summary>
 public class DualUbxSessionService
 {
-    // ── G1: セッション設定 ────────────────────────────────────────────────
+    // ── セッション設定 ────────────────────────────────────────────────────
 
     /// <summary>登録済みセッションの組合せから基線リストを生成する。</summary>
     public List<BaselineEntry> GenerateBaselines(IEnumerable<ObservationSession> sessions)
@@ -71,7 +71,7 @@ public class DualUbxSessionService
         return result;
     }
 
-    // ── G2: 基線解析 ──────────────────────────────────────────────────────
+    // ── 基線解析 ──────────────────────────────────────────────────────────
 
     /// <summary>
     /// 各基線に対して UBX変換 → rnx2rtkp計算を実行する。
@@ -241,10 +241,10 @@ public class DualUbxSessionService
         // stderr. RunAnalysisAsync then records it in Status.
         if (proc.ExitCode != 0)
             throw new InvalidOperationException(
-                $"rnx2rtkp失敗 [{Path.GetFileNameWithoutExtension(confPath)}]\n{sbErr}");
+                $"rnx2rtkp失敗 [{EntryLabel(confPath)}]\n{sbErr}");
     }
 
-    private static string entry_label(string confPath) =>
+    private static string EntryLabel(string confPath) =>
         Path.GetFileNameWithoutExtension(confPath);
 
     // ── .pos ファイルパース ────────────────────────────────────────────────
@@ -278,7 +278,7 @@ public class DualUbxSessionService
         double sumX = 0, sumY = 0, sumZ = 0;
         double sumSigX = 0, sumSigY = 0, sumSigZ = 0;
         int fixCount = 0;
-        double minRatio = 0;
+        double maxRatio = 0;
 
         foreach (var line in File.ReadLines(posPath))
         {
@@ -322,8 +322,8 @@ public class DualUbxSessionService
             // The value that ends up in Ratio is the largest ratio among the fixed epochs,
             // starting from 0. A file with no ratio column leaves Ratio at 0.
             if (cols.Length > 14 && double.TryParse(cols[14], System.Globalization.NumberStyles.Float,
-                    System.Globalization.CultureInfo.InvariantCulture, out double ratio) && ratio > minRatio)
-                minRatio = ratio;
+                    System.Globalization.CultureInfo.InvariantCulture, out double ratio) && ratio > maxRatio)
+                maxRatio = ratio;
         }
 
         // If no epoch has Q=1, DX/DY/DZ, the sigmas and Ratio keep their earlier values and are
@@ -360,7 +360,7 @@ public class DualUbxSessionService
         entry.SigmaX = sumSigX / fixCount / Math.Sqrt(fixCount);
         entry.SigmaY = sumSigY / fixCount / Math.Sqrt(fixCount);
         entry.SigmaZ = sumSigZ / fixCount / Math.Sqrt(fixCount);
-        entry.Ratio  = minRatio;
+        entry.Ratio  = maxRatio;
     }
 
     /// <summary>
@@ -372,7 +372,7 @@ public class DualUbxSessionService
         // .pos から時刻付きエポックデータを読む（サブタブ①・④で使用）
         var posRecords  = ParsePosEpochs(statPath.Substring(0, statPath.Length - ".stat".Length));
         // .stat の $SAT レコードのみ読む（$POS は .pos に同時刻データがあるため省略）
-        var satRecords  = new System.Collections.Generic.List<Analysis.SatStatRecord>();
+        var satRecords  = new List<Analysis.SatStatRecord>();
         if (File.Exists(statPath))
         {
             foreach (var line in File.ReadLines(statPath))
@@ -408,9 +408,9 @@ public class DualUbxSessionService
     /// <summary>
     /// .pos ファイルの全エポックを PosStatRecord のリストとして返す。
     /// </summary>
-    private static System.Collections.Generic.List<Analysis.PosStatRecord> ParsePosEpochs(string posPath)
+    private static List<Analysis.PosStatRecord> ParsePosEpochs(string posPath)
     {
-        var result = new System.Collections.Generic.List<Analysis.PosStatRecord>();
+        var result = new List<Analysis.PosStatRecord>();
         if (!File.Exists(posPath)) return result;
 
         foreach (var line in File.ReadLines(posPath))
@@ -511,13 +511,13 @@ public class DualUbxSessionService
         return epoch.AddDays(week * 7).AddSeconds(tow - 18.0); // 18 = GPS-UTC閏秒差
     }
 
+    private const double A = 6378137.0;              // WGS-84 長半径 [m]
+    private const double F = 1.0 / 298.257223563;    // WGS-84 扁平率
+    private const double E2 = 2 * F - F * F;         // 第一離心率の二乗
+
     /// <summary>WGS-84 LLH（度・メートル）→ ECEF（メートル）に変換する。</summary>
     private static (double X, double Y, double Z) LlhToXyz(double latDeg, double lonDeg, double h)
     {
-        const double A = 6378137.0;              // WGS-84 長半径 [m]
-        const double F = 1.0 / 298.257223563;    // WGS-84 扁平率
-        const double E2 = 2 * F - F * F;         // 第一離心率の二乗
-
         double lat = latDeg * Math.PI / 180.0;
         double lon = lonDeg * Math.PI / 180.0;
 
@@ -533,7 +533,7 @@ public class DualUbxSessionService
         );
     }
 
-    // ── G3: セッション設定バリデーション ─────────────────────────────────
+    // ── セッション設定バリデーション ─────────────────────────────────────
 
     /// <summary>セッション一覧の入力値を検証し、エラーメッセージのリストを返す（空 = 問題なし）。</summary>
     public List<string> Validate(IEnumerable<ObservationSession> sessions)
@@ -585,7 +585,7 @@ public class DualUbxSessionService
         return errors;
     }
 
-    // ── G4: 網平均 ────────────────────────────────────────────────────────
+    // ── 網平均 ────────────────────────────────────────────────────────────
 
     /// <summary>基線解析結果から NetworkGraph を構築する。</summary>
     public NetworkGraph BuildNetworkGraph(IList<BaselineEntry> baselines)
@@ -734,17 +734,17 @@ public class DualUbxSessionService
     {
         double lon = Math.Atan2(y, x);
         double p   = Math.Sqrt(x * x + y * y);
-        double lat = Math.Atan2(z, p * (1 - (2 * (1.0/298.257223563) - (1.0/298.257223563)*(1.0/298.257223563))));
+        double lat = Math.Atan2(z, p * (1 - E2));
         // The fixed-point iteration starts from the spherical guess. Ten passes are run with no
         // convergence test.
         for (int i = 0; i < 10; i++)
         {
             double sinLat = Math.Sin(lat);
-            double n      = 6378137.0 / Math.Sqrt(1 - (2 * (1.0/298.257223563) - (1.0/298.257223563)*(1.0/298.257223563)) * sinLat * sinLat);
-            lat = Math.Atan2(z + (2 * (1.0/298.257223563) - (1.0/298.257223563)*(1.0/298.257223563)) * n * sinLat, p);
+            double n      = A / Math.Sqrt(1 - E2 * sinLat * sinLat);
+            lat = Math.Atan2(z + E2 * n * sinLat, p);
         }
         double sinLat2 = Math.Sin(lat);
-        double n2      = 6378137.0 / Math.Sqrt(1 - (2 * (1.0/298.257223563) - (1.0/298.257223563)*(1.0/298.257223563)) * sinLat2 * sinLat2);
+        double n2      = A / Math.Sqrt(1 - E2 * sinLat2 * sinLat2);
         // Dividing by cos(lat) grows without bound near the poles.
         double h       = p / Math.Cos(lat) - n2;
         return (lat * 180.0 / Math.PI, lon * 180.0 / Math.PI, h);

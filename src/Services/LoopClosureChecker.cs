@@ -119,7 +119,7 @@ namespace BaselineSolver.Services
             if (loop.Count < 3) return null;
 
             double sumDX = 0.0, sumDY = 0.0, sumDZ = 0.0;
-            double totalLengthMm = 0.0;
+            double totalLengthM = 0.0;
             List<NetworkBaseline> reconstructedBaselines = new List<NetworkBaseline>();
 
             // ループの頂点を順番通りに辿り、向きの符号を合わせて閉合差を集計
@@ -137,7 +137,7 @@ namespace BaselineSolver.Services
                     sumDX += b.DX;
                     sumDY += b.DY;
                     sumDZ += b.DZ;
-                    totalLengthMm += b.Length;
+                    totalLengthM += b.Length;
                     reconstructedBaselines.Add(b);
                 }
                 else
@@ -149,7 +149,7 @@ namespace BaselineSolver.Services
                         sumDX -= reverseB.DX;
                         sumDY -= reverseB.DY;
                         sumDZ -= reverseB.DZ;
-                        totalLengthMm += reverseB.Length;
+                        totalLengthM += reverseB.Length;
                         reconstructedBaselines.Add(reverseB);
                     }
                     else
@@ -160,12 +160,12 @@ namespace BaselineSolver.Services
             }
 
             int n = loop.Count;
-            // Length is in metres (the variable name says mm), so dividing by 1000 gives km.
-            double totalLengthKm = totalLengthMm / 1000.0;
+            // Length is in metres, so dividing by 1000 gives km.
+            double totalLengthKm = totalLengthM / 1000.0;
 
             // 理論限界公差（ループの点数nと総延長Lを用いる）
             // 閉合差 ≤ 20 * √(max(n, L))
-            double tolerance = 20.0 * Math.Sqrt(Math.Max((double)n, totalLengthKm));
+            double tolerance = 20.0 * Math.Sqrt(Math.Max(n, totalLengthKm));
 
             return new LoopClosureResult
             {

@@ -7,10 +7,6 @@ using BaselineSolver.Models;
 
 namespace BaselineSolver.Services
 {
-using System;
-using System.Collections.Generic;
-using System.Linq;
-
 public static class NetworkAdjustmentService
 {
     private const double A_GRS80 = 6378137.0;
@@ -98,34 +94,33 @@ public static class NetworkAdjustmentService
         var baselines = graph.Baselines;
         if (!baselines.Any()) return Fail("基線がありません");
         var freePoints = allPts.Where(p => !p.IsFixed).ToList();
-        int n = freePoints.Count * 3;                      // 未知数
-        int u = baselines.Count * 3;                       // 観測数
+        int u = freePoints.Count * 3;                      // 未知数
+        int n = baselines.Count * 3;                       // 観測数
 
-        if (n == 0) return Fail("自由点がありません");
+        if (u == 0) return Fail("自由点がありません");
         // Each baseline gives three observations and each free point three unknowns. For example,
-        // 4 baselines and 3 free points give u = 12, n = 9, and 3 degrees of freedom.
-        if (u < n) return Fail($"観測数({u}) < 未知数({n})：冗長性がありません");
+        // 4 baselines and 3 free points give n = 12, u = 9, and 3 degrees of freedom.
+        if (n < u) return Fail($"観測数({n}) < 未知数({u})：冗長性がありません");
 
-        result.ObservationCount = u;
-        result.UnknownCount = n;
-        result.DegreesOfFreedom = u - n;
+        result.ObservationCount = n;
+        result.UnknownCount = u;
+        result.DegreesOfFreedom = n - u;
 
         // Maps a point Id to its first column in A: the i-th free point owns columns 3i, 3i+1 and
         // 3i+2 (X, Y, Z).
-        var ptIndex = freePoints.Select((p, i) => (p.Id, i * 3))
-                               .ToDictionary(x => x.Id, x => x.Item2);
+        var ptIndex = freePoints.Select((p, i) => (p.Id, Column: i * 3))
+                               .ToDictionary(x => x.Id, x => x.Column);
 
         // ── 反復最小二乗
         //    近似座標を徐々に改善し、基線誤差 ΔX = B(純観測) - (X2 - X1) → 0 に収束させる
         double[,] finalN  = null;
-        double[]  finalV  = null;
         int iter = 0;
 
         for (iter = 1; iter <= 20; iter++)
         {
-            var A = new double[u, n];
-            var P = new double[u, u];
-            var L = new double[u];
+            var A = new double[n, u];
+            var P = new double[n, n];
+            var L = new double[n];
 
             for (int bi = 0; bi < baselines.Count; bi++)
             {
@@ -135,7 +130,7 @@ public static class NetworkAdjustmentService
                 var fromPt = allPts.FirstOrDefault(p => p.Id == b.FromPointId);
                 var toPt   = allPts.FirstOrDefault(p => p.Id == b.ToPointId);
                 // A baseline whose end point is missing from the graph leaves its three rows of A,
-                // P and L at zero, so it adds nothing to N. It is still counted in u and in the
+                // P and L at zero, so it adds nothing to N. It is still counted in n and in the
                 // degrees of freedom.
                 if (fromPt == null || toPt == null) continue;
 
@@ -160,16 +155,15 @@ public static class NetworkAdjustmentService
             }
 
             // 再構成済みの A と P で正規方程式
-            var (N, Nl) = BuildNE(A, P, L, u, n);
+            var (N, Nl) = BuildNE(A, P, L, n, u);
 
             // Clones are passed because Gauss overwrites both arguments in place, while N is still
             // needed afterwards by InvM.
             var X = Gauss((double[,])N.Clone(), (double[])Nl.Clone());
-            finalV = (double[])X.Clone();
 
             // 残差と単位分散
             finalN = InvM(N);
-            double VTPV = CalcVTPV(A, P, L, X, u, n);
+            double VTPV = CalcVTPV(A, P, L, X, n, u);
             // With zero degrees of freedom the variance is reported as 0, so every sigma becomes 0
             // rather than undefined.
             result.UnitWeightVariance = result.DegreesOfFreedom > 0
@@ -224,7 +218,7 @@ public static class NetworkAdjustmentService
         }
 
         // ── 基線残差
-        int ri2 = 1;
+        int residualNo = 1;
         foreach (var b in baselines)
         {
             var fromPt = allPts.FirstOrDefault(p => p.Id == b.FromPointId);
@@ -235,7 +229,7 @@ public static class NetworkAdjustmentService
             // the numbering.
             result.Residuals.Add(new NetAdjBaselineResidual
             {
-                Id       = ri2++,
+                Id       = residualNo++,
                 FromName = fromPt.Name,
                 ToName   = toPt.Name,
                 Obs_DX   = b.DX, Obs_DY = b.DY, Obs_DZ = b.DZ,
@@ -316,9 +310,8 @@ public static class NetworkAdjustmentService
 
     private static (double[,] N, double[] Nl) BuildNE(double[,] A, double[,] P, double[] L, int n, int u)
     {
-        // Parameter names are swapped relative to the caller: here n is the observation count
-        // (rows of A, size of P and L) and u is the unknown count. The call passes (u, n), so N is
-        // unknowns × unknowns.
+        // n is the observation count (rows of A, size of P and L) and u is the unknown count, so N
+        // is unknowns × unknowns.
         double[,] N  = new double[u, u];
         double[] Nl  = new double[u];
         double[,] AP = new double[n, u];

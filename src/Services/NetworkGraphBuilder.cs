@@ -490,7 +490,7 @@ public class NetworkGraphBuilder
         double N = a / Math.Sqrt(1.0 - e2 * sinLat * sinLat);
         return ((N + height) * cosLat * Math.Cos(lonRad),
                 (N + height) * cosLat * Math.Sin(lonRad),
-                (N * 0.9933056199770992 + height) * sinLat);
+                (N * (1.0 - e2) + height) * sinLat);
     }
     /// <summary>
     /// 동서남북 위치(mu_N, mu_E, mu_U) -> ECEF (X, Y, Z) 전파선(선형 근사 야코비안) 공분산 행렬 변환 계산

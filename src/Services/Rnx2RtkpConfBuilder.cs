@@ -20,8 +20,7 @@ namespace BaselineSolver.Services
             sb.AppendLine();
             // The enum's integer value is written, so NavSys members carry the numeric codes the
             // solver expects.
-            int navsys = (int)s.NavSys;
-            sb.AppendLine($"pos1-navsys      ={navsys}");
+            sb.AppendLine($"pos1-navsys      ={(int)s.NavSys}");
             sb.AppendLine();
             sb.AppendLine($"pos2-armode      ={s.ArMode}");
             sb.AppendLine($"pos2-arthres     ={s.ArThres.ToString("F2", CultureInfo.InvariantCulture)}");

@@ -25,11 +25,10 @@ public class UbxConversionService : IDisposable
         // from that folder as its working directory.
         _convbinPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
             "ExternalTools", "RTKLIB", "convbin.exe");
-        var tempBase = Path.GetTempPath();
         // A timestamp plus eight hex characters of a new GUID keeps two sessions started in the
         // same second from sharing a folder; everything staged goes under this root and is deleted
         // by Dispose.
-        _sessionRootDir = Path.Combine(tempBase, "NormeTroSigma",
+        _sessionRootDir = Path.Combine(Path.GetTempPath(), "NormeTroSigma",
             $"ubx_{DateTime.Now:yyyyMMdd_HHmmss}_{Guid.NewGuid().ToString("N")[..8]}");
         Directory.CreateDirectory(_sessionRootDir);
     }

@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using BaselineSolver.Analysis;
 using BaselineSolver.Models;
-using DopCalculationService = BaselineSolver.Services.DopCalculationService;
+using BaselineSolver.Services;
 
 namespace BaselineSolver.ViewModels;
 
