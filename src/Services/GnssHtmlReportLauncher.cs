@@ -89,8 +89,7 @@ namespace BaselineSolver.Services
                 "X"    => "Ⅹ",   "XI"   => "Ⅺ",   "XII"  => "Ⅻ",
                 _      => data.CoordSys
             };
-            string csRoman = data.CoordSys;
-            sb.AppendLine($"  document.getElementById('proj_coord_sys').value = {Js(csRoman)};");
+            sb.AppendLine($"  document.getElementById('proj_coord_sys').value = {Js(data.CoordSys)};");
             sb.AppendLine($"  document.getElementById('proj_datum').value = '世界測地系（JGD2024）';");
 
             // 作業日（「yyyy年M月d日」形式のテキストを変換）
@@ -171,16 +170,16 @@ namespace BaselineSolver.Services
             // The test statistic is sigma0² times the degrees of freedom, e.g. sigma0 1.2 with f =
             // 10 gives 14.400, compared with the upper 5% point of about 18.3 for f = 10, so it
             // passes.
-            double net_chi2  = data.Sigma0 * data.Sigma0 * data.DegreesOfFreedom;
-            double net_limit = ChiSquareCritical(data.DegreesOfFreedom, alpha: 0.05);
-            string net_result = net_chi2 <= net_limit ? "合格" : "不合格";
-            sb.AppendLine($"  document.getElementById('net_chi2').value = {net_chi2:F3};");
-            sb.AppendLine($"  document.getElementById('net_chi2_lim').value = {net_limit:F3};");
-            sb.AppendLine($"  document.getElementById('net_chi2_result').value = {Js(net_result)};");
-            sb.AppendLine($"  setStatus('χ²検定: 統計量({net_chi2:F3}) {(net_chi2 <= net_limit ? "≦" : "＞")} " +
-                          $"限界値({net_limit:F3}) → {net_result}  " +
+            double netChi2  = data.Sigma0 * data.Sigma0 * data.DegreesOfFreedom;
+            double netLimit = ChiSquareCritical(data.DegreesOfFreedom, alpha: 0.05);
+            string netResult = netChi2 <= netLimit ? "合格" : "不合格";
+            sb.AppendLine($"  document.getElementById('net_chi2').value = {netChi2:F3};");
+            sb.AppendLine($"  document.getElementById('net_chi2_lim').value = {netLimit:F3};");
+            sb.AppendLine($"  document.getElementById('net_chi2_result').value = {Js(netResult)};");
+            sb.AppendLine($"  setStatus('χ²検定: 統計量({netChi2:F3}) {(netChi2 <= netLimit ? "≦" : "＞")} " +
+                          $"限界値({netLimit:F3}) → {netResult}  " +
                           $"（自由度{data.DegreesOfFreedom}、有意水準5%）');");
-            sb.AppendLine($"  document.getElementById('net_chi2_result').value = '{(net_chi2 <= net_limit ? "合格" : "不合格")}';");
+            sb.AppendLine($"  document.getElementById('net_chi2_result').value = '{(netChi2 <= netLimit ? "合格" : "不合格")}';");
 
             // ── 点成果 ──
             foreach (var pt in data.Points)

@@ -297,9 +297,7 @@ public class GsiFormExporter
             AppendParagraph(body, "【要図】", bold: true);
             var mapTbl = MakeTable(new uint[] { 8400 });
             var mapRow = new TableRow(new TableRowProperties(new TableRowHeight { Val = 6000, HeightType = HeightRuleValues.AtLeast }));
-            var mapCell = MakeTC("", 8400);
-            mapCell.GetFirstChild<TableCellProperties>();
-            mapRow.AppendChild(mapCell);
+            mapRow.AppendChild(MakeTC("", 8400));
             mapTbl.AppendChild(mapRow);
             InsertTable(body, mapTbl);
 
@@ -369,7 +367,7 @@ public class GsiFormExporter
     private static Table MakeTable(uint[] colWidths)
     {
         var total = (uint)colWidths.Sum(w => (long)w);
-        var tbl = new Table(
+        return new Table(
             new TableProperties(
                 new TableWidth { Width = total.ToString(), Type = TableWidthUnitValues.Dxa },
                 new TableBorders(
@@ -382,7 +380,6 @@ public class GsiFormExporter
                 new TableLayout { Type = TableLayoutValues.Fixed }),
             new TableGrid(colWidths.Select(w => new GridColumn { Width = w.ToString() }))
         );
-        return tbl;
     }
 
     private static TableRow MakeTRHeader(params (string, uint)[] cols)

@@ -70,8 +70,8 @@ namespace BaselineSolver.Services
                     if (i >= lines.Length) break;
 
                     // 2行目: L1オフセット (N/E/U)
-                    var parts2 = lines[i].TrimEnd('\r');
-                    double[] l1off = ParseThreeDoubles(parts2);
+                    var l1OffsetLine = lines[i].TrimEnd('\r');
+                    double[] l1off = ParseThreeDoubles(l1OffsetLine);
                     ant.L1OffsetN = l1off[0]; ant.L1OffsetE = l1off[1]; ant.L1OffsetU = l1off[2];
                     i++;
 
@@ -82,8 +82,8 @@ namespace BaselineSolver.Services
                     if (i >= lines.Length) break;
 
                     // 次の行: L2オフセット
-                    var parts3 = lines[i].TrimEnd('\r');
-                    double[] l2off = ParseThreeDoubles(parts3);
+                    var l2OffsetLine = lines[i].TrimEnd('\r');
+                    double[] l2off = ParseThreeDoubles(l2OffsetLine);
                     ant.L2OffsetN = l2off[0]; ant.L2OffsetE = l2off[1]; ant.L2OffsetU = l2off[2];
                     i++;
 

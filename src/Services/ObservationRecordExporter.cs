@@ -58,7 +58,7 @@ namespace BaselineSolver.Services
                 double hgt = ParseDouble(r.Hgt);
                 // NaN latitude or longitude gives a NaN geoid, which shows as "-" in column H.
                 double geoid = GetGeoidHeight(lat, lon);
-                double orthoHeight = hgt != double.NaN ? hgt - r.AntennaHeight - geoid : double.NaN;
+                double orthoHeight = !double.IsNaN(hgt) ? hgt - r.AntennaHeight - geoid : double.NaN;
 
                 ws.Cell(row, 1).Value = r.FileName;
                 ws.Cell(row, 2).Value = r.FixRate;

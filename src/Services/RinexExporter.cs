@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Text;
+using BaselineSolver.Models;
 
 namespace BaselineSolver.Services
 {
@@ -12,7 +13,7 @@ namespace BaselineSolver.Services
         /// Obs and nav files are copied first; placeholder files are written only when both source
         /// lists are empty, so any real file suppresses the stubs.
         /// </summary>
-        public void CopyOrGenerate(string rinexOutputFolder, RinexFilePaths rinexFiles, IEnumerable<BaselineSolver.Models.SessionResult> sessions)
+        public void CopyOrGenerate(string rinexOutputFolder, RinexFilePaths rinexFiles, IEnumerable<SessionResult> sessions)
         {
             var sessionList = sessions.ToList();
             CopyRinexFiles(rinexFiles.ObsFiles, rinexOutputFolder, "rover", ".obs");
@@ -75,7 +76,7 @@ namespace BaselineSolver.Services
             return null;
         }
 
-        private void GenerateStubRinex(string destFolder, List<BaselineSolver.Models.SessionResult> sessions)
+        private void GenerateStubRinex(string destFolder, List<SessionResult> sessions)
         {
             string obsPath = Path.Combine(destFolder, "rover_01.obs");
             GenerateStubObs(obsPath, sessions);
@@ -84,7 +85,7 @@ namespace BaselineSolver.Services
             GenerateStubNav(navPath, sessions);
         }
 
-        private void GenerateStubObs(string path, List<BaselineSolver.Models.SessionResult> sessions)
+        private void GenerateStubObs(string path, List<SessionResult> sessions)
         {
             var sb = new StringBuilder();
             var first = sessions.FirstOrDefault();
@@ -112,7 +113,7 @@ namespace BaselineSolver.Services
             File.WriteAllText(path, sb.ToString(), new UTF8Encoding(false));
         }
 
-        private void GenerateStubNav(string path, List<BaselineSolver.Models.SessionResult> sessions)
+        private void GenerateStubNav(string path, List<SessionResult> sessions)
         {
             var sb = new StringBuilder();
 

@@ -67,15 +67,10 @@ public static class JsimAntexAdapter
     private static void FillNoAziFromJsim(Dictionary<double, double> noAziPcv, double[]? elevationOrderedPcv)
     {
         if (elevationOrderedPcv is null) return;
-        int n = elevationOrderedPcv.Length;
         // Entry i goes to zenith i*5 degrees whatever the array length; a longer array yields keys
         // beyond ZEN2, e.g. index 20 gives 100.
-        for (int i = 0; i < n; i++)
-        {
-            double zen = Zen1 + i * Dzen;
-            double val = elevationOrderedPcv[i];
-            noAziPcv[zen] = val;
-        }
+        for (int i = 0; i < elevationOrderedPcv.Length; i++)
+            noAziPcv[Zen1 + i * Dzen] = elevationOrderedPcv[i];
     }
 
     private static bool HasNonZero(double[]? arr)

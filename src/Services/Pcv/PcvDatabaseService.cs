@@ -260,8 +260,8 @@ ON CONFLICT(antenna_id, freq_code) DO UPDATE SET
     {
         // Keys come from a separate connection, and each antenna is then looked up on its own
         // connection, so changes made between the steps can alter what is written.
-        var records = await GetAllAntennaKeysAsync(calibModel);
-        return await ExportAtxSubsetAsync(records, calibModel, outputPath);
+        var antennaKeys = await GetAllAntennaKeysAsync(calibModel);
+        return await ExportAtxSubsetAsync(antennaKeys, calibModel, outputPath);
     }
 
     private async Task<List<(string AntennaType, string DomeCode)>> GetAllAntennaKeysAsync(string calibModel)
